@@ -5,9 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using RALNEVEX.RestAPI.CRACRequest;
-using VerioHelper;
-using RALNEVEX.Dal;
-using static RALNEVEX.CRACMethods;
+using static RALNEVEX.VerioHelper;
 
 namespace RALNEVEX
 {
@@ -129,7 +127,7 @@ namespace RALNEVEX
                             SerialNumber = capturedItem.SerialNumber
                         };
 
-                        var reqResponse = await SubmitOneTouch(req, SOEURL);
+                        var reqResponse = await CRACMethods.SubmitOneTouch(req, SOEURL);
 
                         // Only a response with IsSuccess true marks the reading uploaded; it is
                         // saved so it is no longer returned as pending, then dropped from the
@@ -156,7 +154,7 @@ namespace RALNEVEX
                             SerialNumber = capturedItem.SerialNumber
                         };
 
-                        var reqResponse = await SubmitOmron(req, SOEURL);
+                        var reqResponse = await CRACMethods.SubmitOmron(req, SOEURL);
 
                         if (reqResponse != null && reqResponse.IsSuccess == true)
                         {
@@ -179,7 +177,7 @@ namespace RALNEVEX
         /// Finds the listed reading by capture time and glucose value; if none matches, the list is
         /// left as it is.
         /// </summary>
-        public void RemoveCapturedOneTouchValue(RALNEVEX.DataModels.Models.OneTouch x)
+        public void RemoveCapturedOneTouchValue(DataModels.Models.OneTouch x)
         {
             var item = OneTouchValues.Where(y => y.CaptureDateTime == x.CaptureDateTime && y.mgdl == x.Glucose).FirstOrDefault();
             if (item != null)
@@ -192,7 +190,7 @@ namespace RALNEVEX
         /// <summary>
         /// Matches on capture time, systolic and diastolic; pulse rate is not compared.
         /// </summary>
-        public void RemoveCapturedOMRONValue(RALNEVEX.DataModels.Models.Omron x)
+        public void RemoveCapturedOMRONValue(DataModels.Models.Omron x)
         {
             var item = OmronValues.Where(y => y.CaptureDateTime == x.CaptureDateTime && y.Systolic == x.Systolic && y.Diastolic == x.Diastolic).FirstOrDefault();
             if (item != null)
@@ -208,8 +206,8 @@ namespace RALNEVEX
         /// </summary>
         public void LoadStores()
         {
-            var omronData = OmronStore.GetAllPendingUploads();
-            var oneTouchData = OneTouchStore.GetAllPendingUploads();
+            var omronData = Dal.OmronStore.GetAllPendingUploads();
+            var oneTouchData = Dal.OneTouchStore.GetAllPendingUploads();
 
             foreach (var item in omronData)
             {
@@ -315,7 +313,7 @@ namespace RALNEVEX
             {
                 bool save = isInitialLoad;
 
-                var data = new RALNEVEX.DataModels.Models.Omron
+                var data = new DataModels.Models.Omron
                 {
                     Systolic = x.Systolic,
                     Diastolic = x.Diastolic,
@@ -327,9 +325,9 @@ namespace RALNEVEX
 
                 // Persisting here makes the reading pending for UploadProcess, which picks up
                 // anything in the store not yet marked uploaded.
-                if ((!OmronStore.HasItemWithDate(data)))
+                if ((!Dal.OmronStore.HasItemWithDate(data)))
                 {
-                    OmronStore.SaveChanges(data);
+                    Dal.OmronStore.SaveChanges(data);
                     save = true;
                 }
 
@@ -372,16 +370,16 @@ namespace RALNEVEX
             {
                 bool save = isInitialLoad;
 
-                var data = new RALNEVEX.DataModels.Models.OneTouch
+                var data = new DataModels.Models.OneTouch
                 {
                     Glucose = x.mgdl,
                     CaptureDateTime = x.CaptureDateTime,
                     SerialNumber = x.SerialNumber
                 };
 
-                if (!(OneTouchStore.HasItemWithDate(data)))
+                if (!(Dal.OneTouchStore.HasItemWithDate(data)))
                 {
-                    OneTouchStore.SaveChanges(data);
+                    Dal.OneTouchStore.SaveChanges(data);
                     save = true;
                 }
 

@@ -1,9 +1,6 @@
-using ColorStatusXamarin.Services;
 using InTheHand.Bluetooth;
-using InTheHand.Xamarin.Forms;
 using Newtonsoft.Json;
 using RALNEVEX.BLEDevices;
-using RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using RALNEVEX.RestAPI.CRACRequest;
 using RALNEVEX.RestAPI.CRACResponse;
@@ -203,7 +200,7 @@ namespace RALNEVEX.SettingPages
             }
 
             var pairedDevices = await Bluetooth.GetPairedDevicesAsync();
-            List<BLEPairedDevice> blePairedDevices = BLEPairedDeviceStore.GetAll();
+            List<BLEPairedDevice> blePairedDevices = Dal.BLEPairedDeviceStore.GetAll();
             pairInfos = new List<PairInfo>();
 
             // Every paired Bluetooth device is crossed with every known device type. A pair is
@@ -264,7 +261,7 @@ namespace RALNEVEX.SettingPages
                                 // The owner is fetched before AddViewData checks for duplicates,
                                 // so a serial found by two entries is queried twice but shown
                                 // once.
-                                DeviceResponse deviceResponse = await CRACMethods.DeviceRequest(new RALNEVEX.RestAPI.CRACRequest.DeviceRequest()
+                                DeviceResponse deviceResponse = await CRACMethods.DeviceRequest(new RestAPI.CRACRequest.DeviceRequest()
                                 {
                                     SerialNumber = viewData.SerialNumber
                                 }, Security.CurrentUser);

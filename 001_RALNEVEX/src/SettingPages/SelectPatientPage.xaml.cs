@@ -1,5 +1,4 @@
 using RALNEVEX.RestAPI.CRACResponse;
-using RALNEVEX.RestAPI.DOSResponse;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -8,7 +8,6 @@ using RALNEVEX.DataModels.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using InTheHand.Bluetooth;
-using RALNEVEX.Dal;
 
 namespace RALNEVEX.SettingPages
 {
@@ -145,7 +144,7 @@ namespace RALNEVEX.SettingPages
             }
 
             var pairedDevices = await Bluetooth.GetPairedDevicesAsync();
-            var blePairedDevices = BLEPairedDeviceStore.GetAll();
+            var blePairedDevices = Dal.BLEPairedDeviceStore.GetAll();
             pairInfos = new List<PairInfo>();
             // Cross join: a paired device is matched with every driver whose prefix begins its
             // lowercased name, so prefixes must be lowercase to match, and one device can produce

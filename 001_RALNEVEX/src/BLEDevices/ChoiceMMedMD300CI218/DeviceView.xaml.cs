@@ -10,8 +10,6 @@ using System.Collections.ObjectModel;
 using InTheHand.Bluetooth;
 using RALNEVEX.RestAPI.CRACResponse;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.RestAPI;
-using RALNEVEX.Dal;
 
 namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
 
@@ -136,6 +134,14 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
             device = null;
         }
 
+        public Task ConnectBLE(BluetoothDevice bleDevice) {
+            return Task.CompletedTask;
+        }
+
+        public Task StartPairing() {
+            return Task.CompletedTask;
+        }
+
         void PairTapped(System.Object sender, System.EventArgs e) {
             device.StartPairing();
         }
@@ -158,15 +164,15 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
                     // On the initial load, a reading already in the store is still shown. A live
                     // reading is shown only if it was not stored before.
                     var isNew = isInitialLoad;
-                    var temChoiceMMedMD300CI218 = new RALNEVEX.DataModels.Models.ChoiceMMedMD300CI218 {
+                    var temChoiceMMedMD300CI218 = new DataModels.Models.ChoiceMMedMD300CI218 {
                         SPo2 = x.SPo2,
                         Pulse = x.Pulse,
                         CaptureDateTime = x.CaptureDateTime,
                         SerialNumber = x.SerialNumber
                     };
                     // The store is checked by capture date, so each reading is saved at most once.
-                    if (!ChoiceMMedMD300CI218Store.HasItemWithDate(temChoiceMMedMD300CI218)) {
-                        ChoiceMMedMD300CI218Store.SaveChanges(temChoiceMMedMD300CI218);
+                    if (!Dal.ChoiceMMedMD300CI218Store.HasItemWithDate(temChoiceMMedMD300CI218)) {
+                        Dal.ChoiceMMedMD300CI218Store.SaveChanges(temChoiceMMedMD300CI218);
                         isNew = true;
                     }
 
@@ -197,9 +203,9 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
         private async Task MonitorForUploadTask() {
             while (!stopUploadProcess) {
                 try {
-                    var pendingChoiceMMedMD300CI218s = ChoiceMMedMD300CI218Store.GetAllPendingUploads();
+                    var pendingChoiceMMedMD300CI218s = Dal.ChoiceMMedMD300CI218Store.GetAllPendingUploads();
                     foreach (var item in pendingChoiceMMedMD300CI218s) {
-                        var request = new RALNEVEX.RestAPI.CRACRequest.ChoiceMMedMD300CI218Request {
+                        var request = new RestAPI.CRACRequest.ChoiceMMedMD300CI218Request {
                             CaptureDateTime = item.CaptureDateTime,
                             SPo2 = item.SPo2,
                             Pulse = item.Pulse,
@@ -213,7 +219,7 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
                             // The item is marked uploaded and saved before it leaves the list, so
                             // the next pass does not send it again.
                             item.IsUploaded = true;
-                            ChoiceMMedMD300CI218Store.SaveChanges(item);
+                            Dal.ChoiceMMedMD300CI218Store.SaveChanges(item);
                             RemoveCapturedValue(item);
                         }
                     }

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using InTheHand.Bluetooth;
 using Newtonsoft.Json;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
 
 namespace RALNEVEX.BLEDevices.ForaPremiumV10
 {
@@ -48,7 +47,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
 
         public async Task LoadStore()
         {
-            foreach(DataModels.Models.ForaPremiumV10 i in ForaPremiumV10Store.GetAllPendingUploads())
+            foreach(DataModels.Models.ForaPremiumV10 i in Dal.ForaPremiumV10Store.GetAllPendingUploads())
             {
                 // Passing true marks these readings as coming from storage, unlike live readings
                 // from the meter, which pass false.
@@ -65,7 +64,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
 
         public override async Task<bool> IsAnyPaired()
         {
-            return BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
+            return Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
         }
 
 

@@ -1,6 +1,4 @@
 using InTheHand.Bluetooth;
-using RALNEVEX.BLE;
-using RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using RALNEVEX.RestAPI.CRACRequest;
 using RALNEVEX.RestAPI.CRACResponse;
@@ -83,9 +81,9 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                     bool shouldAdd = isInitialLoad;
 
                     global::RALNEVEX.DataModels.Models.ForaPremiumV10 o = new() { Glucose = x.Glucose, CaptureDateTime = x.CaptureDateTime, SerialNumber = x.SerialNumber };
-                    if (!ForaPremiumV10Store.HasItemWithDate(o))
+                    if (!Dal.ForaPremiumV10Store.HasItemWithDate(o))
                     {
-                        ForaPremiumV10Store.SaveChanges(o);
+                        Dal.ForaPremiumV10Store.SaveChanges(o);
                         shouldAdd = true;
                     }
 
@@ -252,7 +250,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             {
                 try
                 {
-                    var pendingUploads = ForaPremiumV10Store.GetAllPendingUploads();
+                    var pendingUploads = Dal.ForaPremiumV10Store.GetAllPendingUploads();
                     foreach (var p in pendingUploads)
                     {
                         var request = new ForaPremiumV10Request
@@ -268,7 +266,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                         if (r != null && r.IsSuccess)
                         {
                             p.IsUploaded = true;
-                            ForaPremiumV10Store.SaveChanges(p);
+                            Dal.ForaPremiumV10Store.SaveChanges(p);
                             RemoveCapturedValue(p);
                         }
                     }

@@ -1,6 +1,5 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
 using RALNEVEX.RestAPI.CRACRequest;
 using RALNEVEX.RestAPI.CRACResponse;
 using System;
@@ -140,9 +139,9 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_102
                         SerialNumber = x.SerialNumber
                     };
 
-                    if (!IndieHealth51_102Store.HasItemWithDate(capturedData))
+                    if (!Dal.IndieHealth51_102Store.HasItemWithDate(capturedData))
                     {
-                        IndieHealth51_102Store.SaveChanges(capturedData);
+                        Dal.IndieHealth51_102Store.SaveChanges(capturedData);
                         isAdd = true;
                     }
 
@@ -259,7 +258,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_102
             {
                 try
                 {
-                    List<global::RALNEVEX.DataModels.Models.IndieHealth51_102> allPendingUploads = IndieHealth51_102Store.GetAllPendingUploads();
+                    List<global::RALNEVEX.DataModels.Models.IndieHealth51_102> allPendingUploads = Dal.IndieHealth51_102Store.GetAllPendingUploads();
                     
                     foreach (global::RALNEVEX.DataModels.Models.IndieHealth51_102 pendingUpload in allPendingUploads)
                     {
@@ -283,7 +282,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_102
                             // The store is updated before the row is removed. If saving throws,
                             // the row stays on screen and the reading stays pending for the next
                             // pass.
-                            IndieHealth51_102Store.SaveChanges(pendingUpload);
+                            Dal.IndieHealth51_102Store.SaveChanges(pendingUpload);
 
                             //remove from the page
                             RemoveCapturedValue(pendingUpload);

@@ -1,6 +1,5 @@
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using System;
 using System.Collections.Generic;
@@ -67,7 +66,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
 
         public async Task LoadStore()
         {
-            foreach (IndieHealth51_1490 d in IndieHealth51_1490Store.GetAllPendingUploads())
+            foreach (DataModels.Models.IndieHealth51_1490 d in Dal.IndieHealth51_1490Store.GetAllPendingUploads())
             {
                 deviceView.AddCapturedViewData(new DeviceView.ViewData
                 {
@@ -83,7 +82,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
 
         public override async Task<bool> IsAnyPaired()
         {
-            return BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
+            return Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
         }
 
         public override async Task StartListening()
@@ -338,12 +337,12 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                 deviceSerialNumber = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 // At most one pairing record is stored per device type. The serial number is not
                 // saved in it.
-                if (!BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
+                if (!Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
                 {
                     BLEPairedDevice bpd = new BLEPairedDevice { bleDeviceType = bleDeviceType };
-                    BLEPairedDeviceStore.SaveChanges(bpd);
+                    Dal.BLEPairedDeviceStore.SaveChanges(bpd);
                     // The result is discarded.
-                    BLEPairedDeviceStore.GetAll();
+                    Dal.BLEPairedDeviceStore.GetAll();
                 }
                 viewPage.ChangeStatus(StatusHandler.Strings.Connected.Value + ": " + deviceSerialNumber, false);
             }

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using InTheHand.Bluetooth;
-using RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using RALNEVEX.RestAPI.CRACRequest;
 using RALNEVEX.RestAPI.CRACResponse;
@@ -79,7 +78,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                     // On initial load the reading is shown even if the store already holds it.
                     // Otherwise it is shown only when it is new to the store and saved here.
                     bool actuallyAdded = isInitialLoad;
-                    RALNEVEX.DataModels.Models.IndieHealth51_1490 abc = new RALNEVEX.DataModels.Models.IndieHealth51_1490()
+                    DataModels.Models.IndieHealth51_1490 abc = new DataModels.Models.IndieHealth51_1490()
                     {
                         Systolic = x.Systolic,
                         Diastolic = x.Diastolic,
@@ -88,9 +87,9 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                         CaptureDateTime = x.CaptureDateTime,
                         SerialNumber = x.SerialNumber
                     };
-                    if (!IndieHealth51_1490Store.HasItemWithDate(abc))
+                    if (!Dal.IndieHealth51_1490Store.HasItemWithDate(abc))
                     {
-                        IndieHealth51_1490Store.SaveChanges(abc);
+                        Dal.IndieHealth51_1490Store.SaveChanges(abc);
                         actuallyAdded = true;
                     }
 
@@ -210,6 +209,16 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
             device = null;
         }
 
+        public Task ConnectBLE(BluetoothDevice bleDevice)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task StartPairing()
+        {
+            return Task.CompletedTask;
+        }
+
         void PairTapped(object sender, EventArgs e)
         {
             device.StartPairing();
@@ -227,7 +236,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
             return device.deviceSerialNumber;
         }
 
-        public void RemoveCapturedValue(RALNEVEX.DataModels.Models.IndieHealth51_1490 y)
+        public void RemoveCapturedValue(DataModels.Models.IndieHealth51_1490 y)
         {
             lock (LVViewDataLock)
             {
@@ -252,8 +261,8 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
             {
                 try
                 {
-                    List<RALNEVEX.DataModels.Models.IndieHealth51_1490> pendingUploads = IndieHealth51_1490Store.GetAllPendingUploads();
-                    foreach (RALNEVEX.DataModels.Models.IndieHealth51_1490 xyz in pendingUploads)
+                    List<DataModels.Models.IndieHealth51_1490> pendingUploads = Dal.IndieHealth51_1490Store.GetAllPendingUploads();
+                    foreach (DataModels.Models.IndieHealth51_1490 xyz in pendingUploads)
                     {
                         IndieHealth51_1490Request abc = new IndieHealth51_1490Request()
                         {
@@ -270,7 +279,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                             // The store is marked uploaded before the row leaves the list, so the
                             // next poll does not send it again.
                             xyz.IsUploaded = true;
-                            IndieHealth51_1490Store.SaveChanges(xyz);
+                            Dal.IndieHealth51_1490Store.SaveChanges(xyz);
                             RemoveCapturedValue(xyz);
                         }
                     }

@@ -166,7 +166,7 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
 					// Afterwards, only readings not yet stored are added to the list.
 					bool _addToMainView = isInitialLoad;
 
-					var d = new RALNEVEX.DataModels.Models.Omron()
+					var d = new DataModels.Models.Omron()
 					{
 						Systolic = x.Systolic,
 						Diastolic = x.Diastolic,
@@ -279,7 +279,7 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
 			return device.deviceSerialNumber;
 		}
 
-		public void RemoveCapturedValue(RALNEVEX.DataModels.Models.Omron y)
+		public void RemoveCapturedValue(DataModels.Models.Omron y)
 		{
 			lock (LVViewDataLock)
 			{

@@ -1,6 +1,5 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -61,7 +60,7 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
         /// </summary>
         public async Task LoadStore()
         {
-            foreach (OneTouch ot in OneTouchStore.GetAllPendingUploads())
+            foreach (OneTouch ot in Dal.OneTouchStore.GetAllPendingUploads())
             {
                 VerioHelper.GlucoseReadingRx rx = new VerioHelper.GlucoseReadingRx();
                 rx.mgdl = ot.Glucose;

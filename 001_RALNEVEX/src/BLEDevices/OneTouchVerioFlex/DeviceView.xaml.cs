@@ -187,6 +187,16 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
             this.device = null;
         }
 
+        public Task ConnectBLE(InTheHand.Bluetooth.BluetoothDevice bleDevice)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task StartPairing()
+        {
+            return Task.CompletedTask;
+        }
+
         private void PairTapped(object sender, EventArgs e)
         {
             this.device.StartPairing();

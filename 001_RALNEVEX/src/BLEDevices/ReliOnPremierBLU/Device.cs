@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using InTheHand.Bluetooth;
-using RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 
 
@@ -35,7 +34,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 
         public async Task LoadStore()
         {
-            var results = ReliOnPremierBLUStore.GetAllPendingUploads();
+            var results = Dal.ReliOnPremierBLUStore.GetAllPendingUploads();
 
             foreach (var result in results)
             {
@@ -51,7 +50,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
         }
         public override async Task<bool> IsAnyPaired()
         {
-            return BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
+            return Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
         }
 
         public override async Task StartListening()
@@ -147,11 +146,11 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 
                 if (isSuccess)
                 {
-                    if (!BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
+                    if (!Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
                     {
                         var pairedDevice = new BLEPairedDevice();
                         pairedDevice.bleDeviceType = bleDeviceType;
-                        BLEPairedDeviceStore.SaveChanges(pairedDevice);
+                        Dal.BLEPairedDeviceStore.SaveChanges(pairedDevice);
                     }
                     viewPage.ChangeStatus(StatusHandler.Strings.PairSuccess, false);
                 }

@@ -131,7 +131,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
                 if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
                 {
                     var IsInitialLoad = isInitialLoad;
-                    var z = new RALNEVEX.DataModels.Models.ReliOnPremierBLU()
+                    var z = new DataModels.Models.ReliOnPremierBLU()
                     {
                         Glucose = x.Glucose,
                         CaptureDateTime = x.CaptureDateTime,
@@ -235,7 +235,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
             return device.deviceSerialNumber;
         }
 
-        public void RemoveCapturedValue(RALNEVEX.DataModels.Models.ReliOnPremierBLU y)
+        public void RemoveCapturedValue(DataModels.Models.ReliOnPremierBLU y)
         {
             lock (LVViewDataLock)
             {

@@ -1,5 +1,4 @@
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
 using SQLite;
 using System;
 using System.Collections.Generic;
@@ -9,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using InTheHand.Bluetooth;
-using InTheHand;
 
 
 namespace RALNEVEX.BLEDevices.TrueMetrixAir
@@ -44,8 +42,8 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         public async Task LoadStore()
         {
             // Readings stored but not yet uploaded are shown again, with the flag passed as true.
-            List<RALNEVEX.DataModels.Models.TrueMetrixAir> PendingUploads = TrueMetrixAirStore.GetAllPendingUploads();
-            foreach (RALNEVEX.DataModels.Models.TrueMetrixAir data in PendingUploads)
+            List<DataModels.Models.TrueMetrixAir> PendingUploads = Dal.TrueMetrixAirStore.GetAllPendingUploads();
+            foreach (DataModels.Models.TrueMetrixAir data in PendingUploads)
             {
                 deviceView.AddCapturedViewData(new DeviceView.ViewData()
                 {
@@ -59,7 +57,7 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
 
         public override async Task<bool> IsAnyPaired()
         {
-            return BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
+            return Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType);
         }
 
         public override async Task StartListening()
@@ -387,10 +385,10 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
                 {
                     // Only one paired record is kept per device type, no matter how many meters
                     // pair.
-                    if (!BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
+                    if (!Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
                     {
                         var bleDevice = new BLEPairedDevice() { bleDeviceType = bleDeviceType };
-                        BLEPairedDeviceStore.SaveChanges(bleDevice);
+                        Dal.BLEPairedDeviceStore.SaveChanges(bleDevice);
                     }
                     viewPage.ChangeStatus(StatusHandler.Strings.PairSuccess, false);
                     return;

@@ -4,6 +4,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(RALNEVEX.Droid.AndroidDevice))]
 namespace RALNEVEX.Droid
 {
     public class AndroidDevice : IDevice

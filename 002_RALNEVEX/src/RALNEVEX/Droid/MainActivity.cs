@@ -5,7 +5,6 @@ using System.IO;
 using Android;
 using Android.App;
 using Android.Bluetooth;
-using Android.Bluetooth.LE;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;

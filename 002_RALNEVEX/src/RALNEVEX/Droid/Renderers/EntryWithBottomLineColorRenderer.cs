@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Graphics;
-using Android.Util;
 using RALNEVEX.Droid.Renderers;
 using RALNEVEX.Renderers;
 using Xamarin.Forms;

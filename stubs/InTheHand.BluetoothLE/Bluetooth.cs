@@ -1,0 +1,416 @@
+// Stand-in for InTheHand.BluetoothLE (namespace InTheHand.Bluetooth): only the members the app
+// calls, over meters simulated from a hand-written JSON file (see stubs/devices.json). A meter
+// advertises while in range, accepts a connection, answers writes and subscriptions by its
+// script, becomes paired when the app first writes to or subscribes to a protected
+// characteristic, and disconnects by itself a set time after its last exchange.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace InTheHand.Bluetooth
+{
+    public static class Bluetooth
+    {
+        static readonly List<BluetoothDevice> meters = new List<BluetoothDevice>();
+        static Timer advertiser;
+
+        /// <summary>Whether the phone's Bluetooth is on.</summary>
+        public static bool IsAvailable { get; set; } = true;
+
+        /// <summary>Set by the phone: shows the in-range meters as a picker and returns the one tapped, or null.</summary>
+        public static Func<IReadOnlyList<BluetoothDevice>, Task<BluetoothDevice>> DevicePicker { get; set; }
+
+        public static event EventHandler<BluetoothAdvertisingEvent> AdvertisementReceived;
+
+        /// <summary>The simulated world: the meters of a devices file (it replaces any loaded before).</summary>
+        public static IReadOnlyList<BluetoothDevice> Load(string file)
+        {
+            var world = JsonConvert.DeserializeObject<SimulatedWorld>(File.ReadAllText(file));
+            lock (meters)
+            {
+                meters.Clear();
+                meters.AddRange(world.Meters.Select(m => new BluetoothDevice(m)));
+                return meters.ToList();
+            }
+        }
+
+        static List<BluetoothDevice> InRange()
+        {
+            lock (meters) return meters.Where(m => m.Meter.InRange).ToList();
+        }
+
+        public static Task<bool> GetAvailabilityAsync() => Task.FromResult(IsAvailable);
+
+        public static Task<IReadOnlyCollection<BluetoothDevice>> GetPairedDevicesAsync()
+        {
+            lock (meters) return Task.FromResult<IReadOnlyCollection<BluetoothDevice>>(meters.Where(m => m.Meter.Paired).ToList());
+        }
+
+        public static async Task<BluetoothDevice> RequestDeviceAsync(RequestDeviceOptions options)
+        {
+            var found = InRange();
+            if (DevicePicker != null)
+                return await DevicePicker(found);
+            return found.FirstOrDefault();
+        }
+
+        /// <summary>Starts an LE scan: every in-range meter that is not connected advertises once a second.</summary>
+        public static Task<BluetoothLEScan> RequestLEScanAsync(BluetoothLEScanOptions options = null)
+        {
+            lock (meters)
+            {
+                advertiser ??= new Timer(_ => Advertise(), null, 0, 1000);
+            }
+            return Task.FromResult(new BluetoothLEScan());
+        }
+
+        static void Advertise()
+        {
+            foreach (var m in InRange().Where(m => !m.Gatt.IsConnected))
+                AdvertisementReceived?.Invoke(null, new BluetoothAdvertisingEvent(m));
+        }
+
+        internal static void StopScan()
+        {
+            lock (meters)
+            {
+                advertiser?.Dispose();
+                advertiser = null;
+            }
+        }
+    }
+
+    public class BluetoothLEScanOptions
+    {
+        public bool AcceptAllAdvertisements { get; set; }
+    }
+
+    public class BluetoothLEScan
+    {
+        public void Stop() => Bluetooth.StopScan();
+    }
+
+    public class RequestDeviceOptions
+    {
+        public bool AcceptAllDevices { get; set; }
+    }
+
+    public class BluetoothAdvertisingEvent : EventArgs
+    {
+        internal BluetoothAdvertisingEvent(BluetoothDevice device) { Device = device; }
+        public BluetoothDevice Device { get; }
+        public string Name => Device.Name;
+    }
+
+    public struct BluetoothUuid
+    {
+        readonly Guid value;
+        BluetoothUuid(Guid value) { this.value = value; }
+        public static implicit operator BluetoothUuid(Guid guid) => new BluetoothUuid(guid);
+        public static implicit operator Guid(BluetoothUuid uuid) => uuid.value;
+        public override string ToString() => value.ToString();
+    }
+
+    public class BluetoothDevice
+    {
+        internal SimulatedMeter Meter { get; }
+        internal readonly object Sync = new object();
+        Timer idleTimer;
+        Task notifications = Task.CompletedTask;
+
+        internal BluetoothDevice(SimulatedMeter meter)
+        {
+            Meter = meter;
+            Gatt = new RemoteGattServer(this);
+        }
+
+        public string Id => Meter.Id;
+        public string Name => Meter.Name;
+        public RemoteGattServer Gatt { get; }
+        /// <summary>The PIN last set for pairing, if any (shown by the phone).</summary>
+        public bool IsPaired => Meter.Paired;
+
+        public event EventHandler GattServerDisconnected;
+        public event EventHandler<ConnectionChangedEventArgs> ConnectionChanged;
+
+        public class ConnectionChangedEventArgs : EventArgs
+        {
+            public string NewState { get; set; }
+            public string BLEDeviceId { get; set; }
+        }
+
+        internal void RaiseConnectionChanged(string state)
+        {
+            ConnectionChanged?.Invoke(this, new ConnectionChangedEventArgs { NewState = state, BLEDeviceId = Id });
+        }
+
+        internal void RaiseDisconnected() => GattServerDisconnected?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>Every exchange restarts the meter's own disconnect countdown.</summary>
+        internal void Exchanged()
+        {
+            if (Meter.DisconnectAfterMs <= 0)
+                return;
+            lock (Sync)
+            {
+                idleTimer?.Dispose();
+                idleTimer = new Timer(_ => Gatt.Disconnect(), null, Meter.DisconnectAfterMs, Timeout.Infinite);
+            }
+        }
+
+        internal void Protected(SimulatedCharacteristic c)
+        {
+            if (c.Protected)
+                Meter.Paired = true;
+        }
+
+        /// <summary>Notifications go out one after another, each after the exchange that caused it.</summary>
+        internal void Notify(IEnumerable<SimulatedNotification> toSend, GattService service)
+        {
+            lock (Sync)
+            {
+                foreach (var n in toSend.ToList())
+                {
+                    notifications = notifications.ContinueWith(async _ =>
+                    {
+                        await Task.Delay(Meter.NotifyDelayMs);
+                        if (!Gatt.IsConnected)
+                            return;
+                        var target = service.Characteristic(n.Characteristic);
+                        target?.Raise(Hex.Parse(n.Value));
+                        Exchanged();
+                    }).Unwrap();
+                }
+            }
+        }
+
+        public override string ToString() => Name;
+    }
+
+    public class RemoteGattServer
+    {
+        readonly BluetoothDevice device;
+        internal RemoteGattServer(BluetoothDevice device) { this.device = device; }
+
+        public BluetoothDevice Device => device;
+        public bool IsConnected { get; private set; }
+
+        public Task ConnectAsync()
+        {
+            if (!device.Meter.InRange)
+                return Task.FromException(new InvalidOperationException(device.Name + " is out of range"));
+            if (!IsConnected)
+            {
+                device.RaiseConnectionChanged("Connecting");
+                IsConnected = true;
+                device.Exchanged();
+                device.RaiseConnectionChanged("Connected");
+            }
+            return Task.CompletedTask;
+        }
+
+        public void Disconnect()
+        {
+            if (!IsConnected)
+                return;
+            device.RaiseConnectionChanged("Disconnecting");
+            IsConnected = false;
+            foreach (var s in device.Meter.Services)
+                foreach (var c in s.Characteristics)
+                    c.Notifying = false;
+            device.RaiseConnectionChanged("Disconnected");
+            device.RaiseDisconnected();
+        }
+
+        GattService Service(Guid uuid)
+        {
+            if (!IsConnected)
+                throw new InvalidOperationException(device.Name + " is not connected");
+            device.Exchanged();
+            var s = device.Meter.Services.FirstOrDefault(x => x.Uuid == uuid);
+            return s == null ? null : new GattService(device, s);
+        }
+
+        public Task<GattService> GetPrimaryServiceAsync(BluetoothUuid service) => Task.FromResult(Service(service));
+
+        public Task<List<GattService>> GetPrimaryServicesAsync(BluetoothUuid? service = null)
+        {
+            if (service == null)
+                return Task.FromResult(device.Meter.Services.Select(s => Service(s.Uuid)).ToList());
+            var one = Service(service.Value);
+            return Task.FromResult(one == null ? new List<GattService>() : new List<GattService> { one });
+        }
+    }
+
+    public class GattService
+    {
+        internal readonly BluetoothDevice Device;
+        internal readonly SimulatedService Service;
+        readonly Dictionary<Guid, GattCharacteristic> characteristics = new Dictionary<Guid, GattCharacteristic>();
+
+        internal GattService(BluetoothDevice device, SimulatedService service)
+        {
+            Device = device;
+            Service = service;
+        }
+
+        public BluetoothUuid Uuid => Service.Uuid;
+
+        internal GattCharacteristic Characteristic(Guid uuid)
+        {
+            lock (characteristics)
+            {
+                if (!characteristics.TryGetValue(uuid, out var c))
+                {
+                    var simulated = Service.Characteristics.FirstOrDefault(x => x.Uuid == uuid);
+                    if (simulated == null)
+                        return null;
+                    c = simulated.Handle ??= new GattCharacteristic(this, simulated);
+                    characteristics[uuid] = c;
+                }
+                return c;
+            }
+        }
+
+        public Task<GattCharacteristic> GetCharacteristicAsync(BluetoothUuid characteristic)
+        {
+            Device.Exchanged();
+            return Task.FromResult(Characteristic(characteristic));
+        }
+    }
+
+    public class GattCharacteristic
+    {
+        readonly GattService service;
+        readonly SimulatedCharacteristic simulated;
+
+        internal GattCharacteristic(GattService service, SimulatedCharacteristic simulated)
+        {
+            this.service = service;
+            this.simulated = simulated;
+        }
+
+        public BluetoothUuid Uuid => simulated.Uuid;
+        public GattService Service => service;
+        public byte[] Value { get; private set; }
+
+        public event EventHandler<GattCharacteristicValueChangedEventArgs> CharacteristicValueChanged;
+
+        void Connected()
+        {
+            if (!service.Device.Gatt.IsConnected)
+                throw new InvalidOperationException(service.Device.Name + " is not connected");
+            service.Device.Exchanged();
+        }
+
+        public Task<byte[]> ReadValueAsync()
+        {
+            Connected();
+            Value = Hex.Parse(simulated.Value ?? "");
+            return Task.FromResult(Value);
+        }
+
+        public Task WriteValueWithResponseAsync(byte[] value)
+        {
+            Connected();
+            service.Device.Protected(simulated);
+            var replies = new List<SimulatedNotification>();
+            if (simulated.AckWrites != null)
+                replies.Add(simulated.AckWrites);
+            if (simulated.OnWrite != null && simulated.OnWrite.TryGetValue(Hex.Format(value), out var answer))
+                replies.AddRange(answer);
+            service.Device.Notify(replies, service);
+            return Task.CompletedTask;
+        }
+
+        public Task WriteValueWithoutResponseAsync(byte[] value) => WriteValueWithResponseAsync(value);
+
+        public Task StartNotificationsAsync()
+        {
+            Connected();
+            service.Device.Protected(simulated);
+            simulated.Notifying = true;
+            if (simulated.OnSubscribe != null)
+                service.Device.Notify(simulated.OnSubscribe, service);
+            return Task.CompletedTask;
+        }
+
+        public Task StopNotificationsAsync()
+        {
+            simulated.Notifying = false;
+            return Task.CompletedTask;
+        }
+
+        internal void Raise(byte[] value)
+        {
+            if (!simulated.Notifying)
+                return;
+            Value = value;
+            CharacteristicValueChanged?.Invoke(this, new GattCharacteristicValueChangedEventArgs(value));
+        }
+    }
+
+    public class GattCharacteristicValueChangedEventArgs : EventArgs
+    {
+        public GattCharacteristicValueChangedEventArgs(byte[] value) { Value = value; }
+        public byte[] Value { get; }
+    }
+
+    static class Hex
+    {
+        public static byte[] Parse(string hex) => Convert.FromHexString(new string(hex.Where(Uri.IsHexDigit).ToArray()));
+        public static string Format(byte[] bytes) => Convert.ToHexString(bytes);
+    }
+
+    // The devices file, as written by hand.
+    class SimulatedWorld
+    {
+        public List<SimulatedMeter> Meters { get; set; } = new List<SimulatedMeter>();
+    }
+
+    class SimulatedMeter
+    {
+        public string Name { get; set; }
+        public string Id { get; set; }
+        public bool Paired { get; set; }
+        public bool InRange { get; set; } = true;
+        /// <summary>The meter drops the link this long after its last exchange (0: never).</summary>
+        public int DisconnectAfterMs { get; set; } = 3000;
+        public int NotifyDelayMs { get; set; } = 20;
+        public List<SimulatedService> Services { get; set; } = new List<SimulatedService>();
+    }
+
+    class SimulatedService
+    {
+        public Guid Uuid { get; set; }
+        public List<SimulatedCharacteristic> Characteristics { get; set; } = new List<SimulatedCharacteristic>();
+    }
+
+    class SimulatedCharacteristic
+    {
+        public Guid Uuid { get; set; }
+        /// <summary>Readable value, hex.</summary>
+        public string Value { get; set; }
+        /// <summary>Writing to or subscribing to it pairs the meter.</summary>
+        public bool Protected { get; set; }
+        /// <summary>What the meter notifies when notifications start.</summary>
+        public List<SimulatedNotification> OnSubscribe { get; set; }
+        /// <summary>For each exact byte string written (hex, upper case), the notifications sent back.</summary>
+        public Dictionary<string, List<SimulatedNotification>> OnWrite { get; set; }
+        /// <summary>A notification sent back for every write, before any scripted answer.</summary>
+        public SimulatedNotification AckWrites { get; set; }
+        [JsonIgnore] public bool Notifying { get; set; }
+        [JsonIgnore] public GattCharacteristic Handle { get; set; }
+    }
+
+    class SimulatedNotification
+    {
+        /// <summary>The characteristic it arrives on (same service).</summary>
+        public Guid Characteristic { get; set; }
+        public string Value { get; set; }
+    }
+}
