@@ -26,16 +26,31 @@ namespace InTheHand.Bluetooth
 
         public static event EventHandler<BluetoothAdvertisingEvent> AdvertisementReceived;
 
-        /// <summary>The simulated world: the meters of a devices file (it replaces any loaded before).</summary>
-        public static IReadOnlyList<BluetoothDevice> Load(string file)
+        static string bondsFile;
+
+        /// <summary>
+        /// The simulated world: the meters of a devices file (it replaces any loaded before). The
+        /// phone keeps the meters it has paired with (bonds) in bondsFile, when one is given.
+        /// </summary>
+        public static IReadOnlyList<BluetoothDevice> Load(string file, string bondsFile = null)
         {
             var world = JsonConvert.DeserializeObject<SimulatedWorld>(File.ReadAllText(file));
+            Bluetooth.bondsFile = bondsFile;
+            var bonded = bondsFile != null && File.Exists(bondsFile) ? File.ReadAllLines(bondsFile) : new string[0];
             lock (meters)
             {
                 meters.Clear();
                 meters.AddRange(world.Meters.Select(m => new BluetoothDevice(m)));
+                foreach (var m in meters.Where(m => bonded.Contains(m.Id)))
+                    m.Meter.Paired = true;
                 return meters.ToList();
             }
+        }
+
+        internal static void Bonded(BluetoothDevice meter)
+        {
+            if (bondsFile != null)
+                lock (meters) File.AppendAllLines(bondsFile, new[] { meter.Id });
         }
 
         static List<BluetoothDevice> InRange()
@@ -131,8 +146,6 @@ namespace InTheHand.Bluetooth
         public string Id => Meter.Id;
         public string Name => Meter.Name;
         public RemoteGattServer Gatt { get; }
-        /// <summary>The PIN last set for pairing, if any (shown by the phone).</summary>
-        public bool IsPaired => Meter.Paired;
 
         public event EventHandler GattServerDisconnected;
         public event EventHandler<ConnectionChangedEventArgs> ConnectionChanged;
@@ -158,14 +171,31 @@ namespace InTheHand.Bluetooth
             lock (Sync)
             {
                 idleTimer?.Dispose();
-                idleTimer = new Timer(_ => Gatt.Disconnect(), null, Meter.DisconnectAfterMs, Timeout.Infinite);
+                idleTimer = new Timer(_ =>
+                {
+                    if (Gatt.IsConnected)
+                    {
+                        Gatt.Disconnect();
+                        LetGo();
+                    }
+                }, null, Meter.DisconnectAfterMs, Timeout.Infinite);
             }
         }
 
         internal void Protected(SimulatedCharacteristic c)
         {
-            if (c.Protected)
+            if (c.Protected && !Meter.Paired)
+            {
                 Meter.Paired = true;
+                Bluetooth.Bonded(this);
+            }
+        }
+
+        /// <summary>A bonded meter that let the link go comes back to the phone by itself, if its file says so.</summary>
+        internal void LetGo()
+        {
+            if (Meter.ReconnectAfterMs > 0 && Meter.Paired)
+                Task.Delay(Meter.ReconnectAfterMs).ContinueWith(_ => Gatt.ConnectAsync());
         }
 
         /// <summary>Notifications go out one after another, each after the exchange that caused it.</summary>
@@ -226,10 +256,11 @@ namespace InTheHand.Bluetooth
             device.RaiseDisconnected();
         }
 
+        /// <summary>Looking up a service connects first, as the platform does for GATT access.</summary>
         GattService Service(Guid uuid)
         {
             if (!IsConnected)
-                throw new InvalidOperationException(device.Name + " is not connected");
+                ConnectAsync().GetAwaiter().GetResult();
             device.Exchanged();
             var s = device.Meter.Services.FirstOrDefault(x => x.Uuid == uuid);
             return s == null ? null : new GattService(device, s);
@@ -321,7 +352,8 @@ namespace InTheHand.Bluetooth
             var replies = new List<SimulatedNotification>();
             if (simulated.AckWrites != null)
                 replies.Add(simulated.AckWrites);
-            if (simulated.OnWrite != null && simulated.OnWrite.TryGetValue(Hex.Format(value), out var answer))
+            var answer = simulated.OnWrite?.FirstOrDefault(w => Hex.Format(Hex.Parse(w.Key)) == Hex.Format(value)).Value;
+            if (answer != null)
                 replies.AddRange(answer);
             service.Device.Notify(replies, service);
             return Task.CompletedTask;
@@ -381,6 +413,8 @@ namespace InTheHand.Bluetooth
         /// <summary>The meter drops the link this long after its last exchange (0: never).</summary>
         public int DisconnectAfterMs { get; set; } = 3000;
         public int NotifyDelayMs { get; set; } = 20;
+        /// <summary>A bonded meter connects to the phone again this long after it let the link go (0: never).</summary>
+        public int ReconnectAfterMs { get; set; }
         public List<SimulatedService> Services { get; set; } = new List<SimulatedService>();
     }
 
@@ -399,7 +433,7 @@ namespace InTheHand.Bluetooth
         public bool Protected { get; set; }
         /// <summary>What the meter notifies when notifications start.</summary>
         public List<SimulatedNotification> OnSubscribe { get; set; }
-        /// <summary>For each exact byte string written (hex, upper case), the notifications sent back.</summary>
+        /// <summary>For each exact byte string written (hex), the notifications sent back.</summary>
         public Dictionary<string, List<SimulatedNotification>> OnWrite { get; set; }
         /// <summary>A notification sent back for every write, before any scripted answer.</summary>
         public SimulatedNotification AckWrites { get; set; }

@@ -303,7 +303,7 @@ namespace Phone
             {
                 switch (args[i])
                 {
-                    case "--devices": Bluetooth.Load(args[++i]); break;
+                    case "--devices": Bluetooth.Load(args[++i], System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ".bluetooth-bonds")); break;
                     case "--manufacturer": Xamarin.Essentials.DeviceInfo.Manufacturer = args[++i]; break;
                     case "--update-available": AppUpdateManagerFactory.UpdateAvailable = true; break;
                     default:
