@@ -31,23 +31,24 @@ namespace EnterpriseServer
     {
         public static void Main(string[] args)
         {
-            Build(args, Path.Combine(AppContext.BaseDirectory, "server-data.json")).Run();
+            Build(args, Path.Combine(AppContext.BaseDirectory, "server-data.json"), out _).Run();
         }
 
-        public static WebApplication Build(string[] args, string dataFile)
+        public static WebApplication Build(string[] args, string dataFile, out ServerState state)
         {
             var data = JsonSerializer.Deserialize<ServerData>(File.ReadAllText(dataFile));
             var builder = WebApplication.CreateBuilder(args);
             builder.Logging.ClearProviders();
             var app = builder.Build();
-            var state = new ServerState(data);
+            state = new ServerState(data);
+            ServerState s = state;
 
-            app.MapPost("/api/readings/{kind}", (string kind, JsonObject reading) => state.Reading(kind, reading));
-            app.MapPost("/api/login", (JsonObject login) => state.Login(login));
-            app.MapPost("/api/devices", (HttpRequest request, JsonObject device) => state.Device(Session(request), device));
-            app.MapPost("/api/devices/assign", (HttpRequest request, JsonObject assign) => state.Assign(Session(request), assign));
-            app.MapPost("/api/sites", (HttpRequest request) => state.Sites(Session(request)));
-            app.MapPost("/api/patients", (HttpRequest request, JsonObject query) => state.Patients(Session(request), query));
+            app.MapPost("/api/readings/{kind}", (string kind, JsonObject reading) => s.Reading(kind, reading));
+            app.MapPost("/api/login", (JsonObject login) => s.Login(login));
+            app.MapPost("/api/devices", (HttpRequest request, JsonObject device) => s.Device(Session(request), device));
+            app.MapPost("/api/devices/assign", (HttpRequest request, JsonObject assign) => s.Assign(Session(request), assign));
+            app.MapPost("/api/sites", (HttpRequest request) => s.Sites(Session(request)));
+            app.MapPost("/api/patients", (HttpRequest request, JsonObject query) => s.Patients(Session(request), query));
             return app;
         }
 

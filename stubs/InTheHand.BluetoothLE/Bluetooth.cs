@@ -163,7 +163,7 @@ namespace InTheHand.Bluetooth
 
         internal void RaiseDisconnected() => GattServerDisconnected?.Invoke(this, EventArgs.Empty);
 
-        /// <summary>Every exchange restarts the meter's own disconnect countdown.</summary>
+        /// <summary>Every request of the app's restarts the meter's own disconnect countdown.</summary>
         internal void Exchanged()
         {
             if (Meter.DisconnectAfterMs <= 0)
@@ -210,9 +210,7 @@ namespace InTheHand.Bluetooth
                         await Task.Delay(Meter.NotifyDelayMs);
                         if (!Gatt.IsConnected)
                             return;
-                        var target = service.Characteristic(n.Characteristic);
-                        target?.Raise(Hex.Parse(n.Value));
-                        Exchanged();
+                        service.Characteristic(n.Characteristic)?.Raise(Hex.Parse(n.Value));
                     }).Unwrap();
                 }
             }

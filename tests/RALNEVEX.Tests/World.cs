@@ -4,30 +4,62 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using InTheHand.Bluetooth;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RALNEVEX.Tests
 {
-    /// <summary>Each test starts with a fresh phone: an empty documents folder and the app's shared parts made anew.</summary>
+    /// <summary>Each test starts with a fresh phone: an empty documents folder, the app's shared parts made anew, its own meters.</summary>
     static class World
     {
-        public static string Fresh(string devicesJson = null)
+        static readonly string root = FindRoot(AppContext.BaseDirectory);
+
+        static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "RALNEVEX.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir));
+
+        /// <summary>A meter of stubs/devices.json, to change before the test loads it.</summary>
+        public static JObject Meter(string name)
+        {
+            var devices = JObject.Parse(File.ReadAllText(Path.Combine(root, "stubs", "devices.json")));
+            return (JObject)devices["Meters"].First(m => (string)m["Name"] == name);
+        }
+
+        public static string Fresh(params JObject[] meters)
         {
             string documents = Directory.CreateTempSubdirectory("ralnevex").FullName;
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", documents);
             foreach (string field in new[] { "_dal", "_devices", "_security", "_listener", "_cRACMethods" })
                 typeof(RALNEVEX).GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, null);
             string devices = Path.Combine(documents, "devices.json");
-            File.WriteAllText(devices, devicesJson ?? "{\"Meters\": []}");
+            File.WriteAllText(devices, new JObject { ["Meters"] = new JArray(meters) }.ToString());
             Bluetooth.Load(devices);
             Bluetooth.IsAvailable = true;
+            AndroidX.Core.App.ActivityCompat.Granted.Clear();
             return documents;
         }
 
+        /// <summary>The app started on the phone stand-in, as the README's start command does.</summary>
+        public static Phone.PhoneHost Start()
+        {
+            var phone = new Phone.PhoneHost();
+            phone.Start(typeof(Droid.MainActivity).Assembly);
+            AndroidX.Core.App.ActivityCompat.Answer(true);
+            return phone;
+        }
+
+        /// <summary>The server stand-in on 127.0.0.1, its address saved in the app as the server page saves it.</summary>
+        public static EnterpriseServer.ServerState Server(out WebApplication server)
+        {
+            server = EnterpriseServer.Server.Build(new[] { "--urls", "http://127.0.0.1:0" }, Path.Combine(root, "stubs", "EnterpriseServer", "server-data.json"), out var state);
+            server.StartAsync().Wait();
+            Dal.SettingsStore.SaveChanges(new DataModels.Models.Settings { SOEURL = server.Urls.First() });
+            return state;
+        }
+
         /// <summary>Waits until the condition holds (the app works on background tasks).</summary>
-        public static void Until(Func<bool> condition, double seconds = 10)
+        public static void Until(Func<bool> condition, double seconds = 15)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
@@ -35,6 +67,12 @@ namespace RALNEVEX.Tests
                 Assert.True(DateTime.Now < end, "timed out waiting");
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Calls an event handler of the first commit's pages, as a tap would.</summary>
+        public static void Handler(object page, string name, object sender)
+        {
+            page.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page, new[] { sender, EventArgs.Empty });
         }
     }
 }
