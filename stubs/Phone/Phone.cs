@@ -32,8 +32,9 @@ namespace Phone
         /// <summary>Launches the app: the MainLauncher activity of the app's assembly, created and resumed.</summary>
         public void Start(Assembly app)
         {
+            var radio = ((Android.Bluetooth.BluetoothManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.BluetoothService)).Adapter;
+            Bluetooth.IsAvailable = radio.IsEnabled;
             Android.Bluetooth.BluetoothAdapter.StateChanged += on => Bluetooth.IsAvailable = on;
-            Bluetooth.IsAvailable = false;
             Bluetooth.DevicePicker = meters =>
             {
                 var choice = new TaskCompletionSource<BluetoothDevice>();

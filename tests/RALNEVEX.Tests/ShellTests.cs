@@ -22,9 +22,7 @@ namespace RALNEVEX.Tests
             Assert.Empty(seen);
 
             status.ShouldBlink = true;
-            Thread.Sleep(1600);
-            Assert.Contains(0.0, seen);
-            Assert.Contains(1.0, seen);
+            World.Until(() => seen.Contains(0.0) && seen.Contains(1.0), 5);
 
             status.ShouldBlink = false;
             Thread.Sleep(800);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -26,17 +27,24 @@ namespace RALNEVEX.Tests
             return (JObject)devices["Meters"].First(m => (string)m["Name"] == name);
         }
 
+        static IReadOnlyList<BluetoothDevice> loaded = new List<BluetoothDevice>();
+
         public static string Fresh(params JObject[] meters)
         {
+            foreach (BluetoothDevice meter in loaded)
+                meter.Gatt.Disconnect();
+            // The platform as MainActivity initialises it, with the app's assembly loaded.
+            Xamarin.Forms.Forms.Init(new Droid.MainActivity(), null);
             string documents = Directory.CreateTempSubdirectory("ralnevex").FullName;
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", documents);
             foreach (string field in new[] { "_dal", "_devices", "_security", "_listener", "_cRACMethods" })
                 typeof(RALNEVEX).GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, null);
             string devices = Path.Combine(documents, "devices.json");
             File.WriteAllText(devices, new JObject { ["Meters"] = new JArray(meters) }.ToString());
-            Bluetooth.Load(devices);
+            loaded = Bluetooth.Load(devices);
             Bluetooth.IsAvailable = true;
             AndroidX.Core.App.ActivityCompat.Granted.Clear();
+            ((Android.Bluetooth.BluetoothManager)new Android.App.Application().GetSystemService(Android.Content.Context.BluetoothService)).Adapter.IsEnabled = false;
             return documents;
         }
 
@@ -54,7 +62,9 @@ namespace RALNEVEX.Tests
         {
             server = EnterpriseServer.Server.Build(new[] { "--urls", "http://127.0.0.1:0" }, Path.Combine(root, "stubs", "EnterpriseServer", "server-data.json"), out var state);
             server.StartAsync().Wait();
-            Dal.SettingsStore.SaveChanges(new DataModels.Models.Settings { SOEURL = server.Urls.First() });
+            var settings = Dal.SettingsStore.GetSettings() ?? new DataModels.Models.Settings();
+            settings.SOEURL = server.Urls.First();
+            Dal.SettingsStore.SaveChanges(settings);
             return state;
         }
 

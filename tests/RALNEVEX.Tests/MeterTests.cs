@@ -1,0 +1,167 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using RALNEVEX.BLEDevices;
+using RALNEVEX.DataModels.Models;
+using Xunit;
+
+namespace RALNEVEX.Tests
+{
+    /// <summary>From a simulated meter's readings to rows in its view's list and the store, as the capture page joins them.</summary>
+    public class MeterTests
+    {
+        static T Capturing<T>(string deviceType, params Newtonsoft.Json.Linq.JObject[] meters)
+        {
+            World.Fresh(meters);
+            // Uploads go to a port of this machine where nothing listens, so the rows stay.
+            Dal.SettingsStore.SaveChanges(new Settings { SOEURL = "http://127.0.0.1:9" });
+            if (deviceType != null)
+                Dal.BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = deviceType });
+            World.Start();
+            World.Until(() => Devices.listOfDevices.OfType<T>().Any());
+            return Devices.listOfDevices.OfType<T>().Single();
+        }
+
+        [Fact]
+        public void ForaReadingsReachTheListAndTheStore()
+        {
+            var view = Capturing<BLEDevices.ForaPremiumV10.DeviceView>("ForaPremiumV10", World.Meter("FORA PREMIUM V10"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "105 mg/dl 05-17-2024 07:15", "140 mg/dl 05-18-2024 12:40" }, view.LVViewData.Select(x => x.dGlucose + " " + x.CaptureDateTime));
+            Assert.All(view.LVViewData, x => Assert.Equal("1234567890ABCDEF", x.SerialNumber));
+            Assert.Equal(2, Dal.ForaPremiumV10Store.GetAllPendingUploads().Count);
+            World.Until(() => view.statusHandler.Status == "Connected: 1234567890ABCDEF" || view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+        }
+
+        [Fact]
+        public void ReliOnReadingsReachTheListAndTheStore()
+        {
+            var view = Capturing<BLEDevices.ReliOnPremierBLU.DeviceView>("ReliOnPremierBLU", World.Meter("ReliOn 0C21"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "105 05-17-2024 09:00", "140 05-17-2024 19:45" }, view.LVViewData.Select(x => x.Glucose + " " + x.CaptureDateTime));
+            Assert.All(view.LVViewData, x => Assert.Equal("ROP1234567", x.SerialNumber));
+            Assert.Equal(17, Dal.ReliOnPremierBLUStore.GetAllPendingUploads()[0].RawData.Length);
+        }
+
+        [Fact]
+        public void TrueMetrixAirReadingsReachTheListAndTheStore()
+        {
+            var view = Capturing<BLEDevices.TrueMetrixAir.DeviceView>("TrueMetrixAir", World.Meter("TRUEAIR 7731"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "95 05-16-2024 07:45", "376 05-16-2024 18:00" }, view.LVViewData.Select(x => x.Glucose + " " + x.CaptureDateTime));
+            Assert.All(view.LVViewData, x => Assert.Equal("TMA7731402", x.SerialNumber));
+            Assert.Equal(2, Dal.TrueMetrixAirStore.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
+        public void AMeterThatDropsTheLinkMidTransferKeepsWhatArrived()
+        {
+            var meter = World.Meter("TRUEAIR 7731");
+            meter["NotifyDelayMs"] = 600;
+            meter["DisconnectAfterMs"] = 1000;
+            var view = Capturing<BLEDevices.TrueMetrixAir.DeviceView>("TrueMetrixAir", meter);
+            World.Until(() => view.LVViewData.Count == 1);
+            World.Until(() => view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+            Thread.Sleep(800);
+
+            Assert.Equal(95, Assert.Single(view.LVViewData).Glucose);
+            Assert.Single(Dal.TrueMetrixAirStore.GetAllPendingUploads());
+        }
+
+        [Fact]
+        public void IndieHealth51_1490ReadingsReachTheListAndTheStore()
+        {
+            var view = Capturing<BLEDevices.IndieHealth51_1490.DeviceView>("IndieHealth51_1490", World.Meter("51-1490-BT 0042"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "118/78 65 05-17-2024 07:45", "124/80 69 05-17-2024 19:15" }, view.LVViewData.Select(x => $"{x.Systolic}/{x.Diastolic} {x.PulseRate} {x.CaptureDateTime}"));
+            Assert.All(view.LVViewData, x => Assert.Equal("IH1490A042", x.SerialNumber));
+            Assert.Equal(2, Dal.IndieHealth51_1490Store.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
+        public void OneTouchReadingsReachTheListAndTheStoreInPhoneTime()
+        {
+            var meter = World.Meter("OneTouch 3A4B");
+            meter["Paired"] = true;
+            var view = Capturing<BLEDevices.OneTouchVerioFlex.DeviceView>(null, meter);
+            World.Until(() => view.LVViewData.Count == 2, 30);
+
+            // The meter's clock says 2024-05-17 12:00; its records are 4.5 and 16.83 hours older.
+            DateTime now = DateTime.Now;
+            Assert.Equal(new[] { 112, 131 }, view.LVViewData.Select(x => x.mgdl));
+            Assert.InRange(DateTime.ParseExact(view.LVViewData[0].CaptureDateTime, MainPageOriginal.DateTimeDisplayFormat, CultureInfo.InvariantCulture), now.AddHours(-4.5).AddMinutes(-2), now.AddHours(-4.5).AddMinutes(1));
+            Assert.InRange(DateTime.ParseExact(view.LVViewData[1].CaptureDateTime, MainPageOriginal.DateTimeDisplayFormat, CultureInfo.InvariantCulture), now.AddMinutes(-16 * 60 - 50 - 2), now.AddMinutes(-16 * 60 - 50 + 1));
+            Assert.All(view.LVViewData, x => Assert.Equal("XFW2345DK", x.SerialNumber));
+            Assert.Equal(2, Dal.OneTouchStore.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
+        public void OmronReadingsReachTheListAndAnImpossibleDateIsKeptWithThePhonesTime()
+        {
+            var meter = World.Meter("BLEsmart_00000116");
+            var second = meter.SelectToken("Services[3].Characteristics[0].OnSubscribe[1]");
+            second["Value"] = "1E 87 00 58 00 68 00 E8 07 00 11 14 05 00 48 00 01 00 00";
+            var view = Capturing<BLEDevices.OmronBP7450.DeviceView>("OmronBP7450", meter);
+            World.Until(() => view.LVViewData.Count == 2);
+
+            var good = view.LVViewData[0];
+            Assert.Equal("128/82 97 68 05-17-2024 08:30 False", $"{good.Systolic}/{good.Diastolic} {good.MeanArterialPressure} {good.PulseRate} {good.CaptureDateTime} {good.ErroredDate}");
+            var errored = view.LVViewData[1];
+            Assert.True(errored.ErroredDate);
+            Assert.Equal(135, errored.Systolic);
+            Assert.InRange(DateTime.ParseExact(errored.CaptureDateTime, MainPageOriginal.DateTimeDisplayFormat, CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
+            Assert.All(view.LVViewData, x => Assert.Equal("28-FF-9A-00-00-E1-A4-C3", x.SerialNumber));
+            Assert.Single(Dal.OmronStore.GetAllPendingUploads(), o => o.ErroredDate);
+        }
+
+        [Fact]
+        public void PulseOximeterReadingsReachTheListAndTheStore()
+        {
+            var view = Capturing<BLEDevices.ChoiceMMedMD300CI218.DeviceView>("ChoiceMMedMD300CI218", World.Meter("MD300CI218 2201"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "98 72 05-17-2024 09:15", "97 79 05-17-2024 21:00" }, view.LVViewData.Select(x => $"{x.SPo2} {x.Pulse} {x.CaptureDateTime}"));
+            Assert.All(view.LVViewData, x => Assert.Equal("CMD218X2201", x.SerialNumber));
+            Assert.Equal(2, Dal.ChoiceMMedMD300CI218Store.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
+        public void ScaleReadingsReachTheListInKilogramsOrPoundsByTheirFlag()
+        {
+            var view = Capturing<BLEDevices.IndieHealth51_102.DeviceView>("IndieHealth51_102", World.Meter("51-102 S3"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "72.5 False 05-17-2024 07:00", "160.4 True 05-18-2024 07:10" }, view.LVViewData.Select(x => $"{x.Weight.ToString(CultureInfo.InvariantCulture)} {x.isLBS} {x.CaptureDateTime}"));
+            Assert.All(view.LVViewData, x => Assert.Equal("IHS102B311", x.SerialNumber));
+            Assert.Equal(2, Dal.IndieHealth51_102Store.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
+        public void ThermometerReadingsReachTheListWithUnitAndSource()
+        {
+            var view = Capturing<BLEDevices.IndieHealthTS42B.DeviceView>("IndieHealthTS42B", World.Meter("TS42B 1188"));
+            World.Until(() => view.LVViewData.Count == 2);
+
+            Assert.Equal(new[] { "36.6°C Mouth 05-17-2024 08:00", "98.9°F Ear 05-17-2024 20:30" }, view.LVViewData.Select(x => $"{x.dTemperature} {x.Source} {x.CaptureDateTime}"));
+            Assert.All(view.LVViewData, x => Assert.Equal("IHT42B1188", x.SerialNumber));
+            Assert.Equal(2, Dal.IndieHealthTS42BStore.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
+        public void PairingAProfileMeterRecordsItsTypeOnceTheSystemHasPairedIt()
+        {
+            var view = Capturing<BLEDevices.IndieHealth51_102.DeviceView>(null, World.Meter("51-102 S3"));
+            view.SwitchViewMode(BLEDevice.ViewMode.Pairing).Wait();
+            World.Handler(view, "PairTapped", null);
+            World.Until(() => view.statusHandler.Status == StatusHandler.Strings.PairSuccess.Value);
+
+            Assert.True(Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType("IndieHealth51_102"));
+            Assert.Empty(view.LVViewData);
+        }
+    }
+}
