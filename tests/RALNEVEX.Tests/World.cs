@@ -31,6 +31,8 @@ namespace RALNEVEX.Tests
 
         public static string Fresh(params JObject[] meters)
         {
+            // The last test's devices stop listening and its meters let go.
+            RALNEVEX._listener?.Reset();
             foreach (BluetoothDevice meter in loaded)
                 meter.Gatt.Disconnect();
             // The platform as MainActivity initialises it, with the app's assembly loaded.
