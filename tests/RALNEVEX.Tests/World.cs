@@ -29,6 +29,9 @@ namespace RALNEVEX.Tests
 
         static IReadOnlyList<BluetoothDevice> loaded = new List<BluetoothDevice>();
 
+        /// <summary>The simulated meters of the current test.</summary>
+        public static IReadOnlyList<BluetoothDevice> Loaded => loaded;
+
         public static string Fresh(params JObject[] meters)
         {
             // The last test's devices stop listening and its meters let go.

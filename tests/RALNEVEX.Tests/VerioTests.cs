@@ -1,0 +1,111 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace RALNEVEX.Tests
+{
+    public class VerioTests
+    {
+        const string TimeReply = "01 02 0C 00 04 06 40 03 DA 2D 03 BC AE";
+        const string RecordFirstPart = "02 02 18 00 04 06 2A 01 00 2A 01 F8 C3 D9 2D 70 00 00 00 00";
+
+        static byte[] Hex(string hex) => Convert.FromHexString(hex.Replace(" ", ""));
+
+        /// <summary>MainPageOriginal's helper, writing to a simulated OneTouch meter.</summary>
+        static OneTouchBLE Owner()
+        {
+            World.Fresh(World.Meter("OneTouch 3A4B"));
+            VerioHelper.last_request_record = 0;
+            VerioHelper.last_received_record = 0;
+            VerioHelper.highest_record_number = -1;
+            VerioHelper.number_of_records = -1;
+            var service = World.Loaded[0].Gatt.GetPrimaryServiceAsync(new Guid("af9df7a1-e595-11e3-96b4-0002a5d5c51b")).Result;
+            return new OneTouchBLE(null) { commandWriter = service.GetCharacteristicAsync(new Guid("af9df7a2-e595-11e3-96b4-0002a5d5c51b")).Result };
+        }
+
+        [Fact]
+        public void ARecordReplySplitOverTwoNotificationsGivesItsGlucoseInPhoneTime()
+        {
+            var owner = Owner();
+            owner.waitingForData = true;
+            Assert.Null(VerioHelper.parseMessage(Hex(TimeReply), owner, "XFW2345DK").Result);
+            Assert.False(owner.waitingForData);
+
+            owner.waitingForData = true;
+            Assert.Null(VerioHelper.parseMessage(Hex(RecordFirstPart), owner, "XFW2345DK").Result);
+            Assert.True(owner.waitingForData);
+            var reading = VerioHelper.parseMessage(Hex("41 0B 00 03 68 94"), owner, "XFW2345DK").Result;
+
+            Assert.Equal(112, reading.mgdl);
+            Assert.Equal("XFW2345DK", reading.SerialNumber);
+            DateTime expected = DateTime.Now.AddHours(-4.5);
+            Assert.InRange(DateTime.ParseExact(reading.CaptureDateTime, MainPageOriginal.DateTimeDisplayFormat, CultureInfo.InvariantCulture), expected.AddMinutes(-2), expected);
+            Assert.False(owner.waitingForData);
+            Assert.Equal(1, VerioHelper.last_received_record);
+        }
+
+        [Fact]
+        public void ABadCrcGivesNothingAndIsNotAcknowledged()
+        {
+            var owner = Owner();
+            owner.waitingForData = true;
+            VerioHelper.parseMessage(Hex(RecordFirstPart), owner, "XFW2345DK").Wait();
+            Assert.Null(VerioHelper.parseMessage(Hex("41 0B 00 03 68 6B"), owner, "XFW2345DK").Result);
+
+            Assert.True(owner.waitingForData);
+            Assert.Equal(0, VerioHelper.last_received_record);
+        }
+
+        [Fact]
+        public void AnAckClearsTheWaitAndOnceTheCountIsKnownOneRequestPerRecordIsQueued()
+        {
+            var owner = Owner();
+            owner.waitingForACK = true;
+            VerioHelper.parseMessage(new byte[] { 0x81 }, owner, "XFW2345DK").Wait();
+            Assert.False(owner.waitingForACK);
+
+            VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 2A 01 03 1C A1"), owner, "XFW2345DK").Wait();
+            Assert.Equal(298, VerioHelper.highest_record_number);
+            Assert.Empty(owner.actionQueue);
+
+            VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 02 00 03 4A BD"), owner, "XFW2345DK").Wait();
+            VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 02 00 03 4A BD"), owner, "XFW2345DK").Wait();
+            Assert.Equal(2, VerioHelper.number_of_records);
+            Assert.Equal(2, VerioHelper.last_request_record);
+            Assert.Equal(new[] { "VerioHelper.getRecordCMD(0)", "VerioHelper.getRecordCMD(1)" }, owner.actionQueue.Select(a => a.description));
+            Assert.All(owner.actionQueue, a => Assert.True(a.waitForACK && a.waitForData));
+        }
+
+        [Fact]
+        public void MainPageOriginalListsBothMetersReadingsAndUploadsThem()
+        {
+            var omron = World.Meter("BLEsmart_00000116");
+            var oneTouch = World.Meter("OneTouch 3A4B");
+            omron["Paired"] = oneTouch["Paired"] = true;
+            World.Fresh(omron, oneTouch);
+            var state = World.Server(out WebApplication server);
+            string defaultAddress = MainPageOriginal.SOEURL;
+            MainPageOriginal.SOEURL = Security.SOEURL;
+            try
+            {
+                using (server)
+                {
+                    var page = new MainPageOriginal();
+                    World.Until(() => page.OmronValues.Count + page.OneTouchValues.Count > 0, 30);
+                    World.Until(() => state.Readings.Count == 4, 40);
+
+                    Assert.Equal(new[] { "Omron 128", "Omron 135", "OneTouch 112", "OneTouch 131" },
+                        state.Readings.Select(r => r.kind + " " + (r.reading["Systolic"] ?? r.reading["Glucose"])).OrderBy(x => x));
+                    World.Until(() => page.OmronValues.Count + page.OneTouchValues.Count == 0);
+                    Assert.Empty(Dal.OmronStore.GetAllPendingUploads());
+                }
+            }
+            finally
+            {
+                MainPageOriginal.SOEURL = defaultAddress;
+            }
+        }
+    }
+}
