@@ -17,10 +17,6 @@ namespace RALNEVEX.Tests
         static OneTouchBLE Owner()
         {
             World.Fresh(World.Meter("OneTouch 3A4B"));
-            VerioHelper.last_request_record = 0;
-            VerioHelper.last_received_record = 0;
-            VerioHelper.highest_record_number = -1;
-            VerioHelper.number_of_records = -1;
             var service = World.Loaded[0].Gatt.GetPrimaryServiceAsync(new Guid("af9df7a1-e595-11e3-96b4-0002a5d5c51b")).Result;
             return new OneTouchBLE(null) { commandWriter = service.GetCharacteristicAsync(new Guid("af9df7a2-e595-11e3-96b4-0002a5d5c51b")).Result };
         }
@@ -86,7 +82,7 @@ namespace RALNEVEX.Tests
             omron["Paired"] = oneTouch["Paired"] = true;
             World.Fresh(omron, oneTouch);
             var state = World.Server(out WebApplication server);
-            string defaultAddress = MainPageOriginal.SOEURL;
+            // The page uploads to the address it names; here that points at the server stand-in.
             MainPageOriginal.SOEURL = Security.SOEURL;
             try
             {
@@ -104,7 +100,9 @@ namespace RALNEVEX.Tests
             }
             finally
             {
-                MainPageOriginal.SOEURL = defaultAddress;
+                // The page keeps its (now closed) local address and looks for its meters again whenever they let go: let it find none.
+                World.Fresh();
+                System.Threading.Thread.Sleep(1500);
             }
         }
     }

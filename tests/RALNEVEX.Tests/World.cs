@@ -34,10 +34,17 @@ namespace RALNEVEX.Tests
 
         public static string Fresh(params JObject[] meters)
         {
-            // The last test's devices stop listening and its meters let go.
+            // The last test's views stop uploading, its devices stop listening and its meters let go.
+            var views = (Services.RALNEVEXDevices)typeof(RALNEVEX).GetField("_devices", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            foreach (BLEDevices.IBLEDevice view in views?.listOfDevices ?? new List<Xamarin.Forms.ContentView>())
+                view.Dispose();
             RALNEVEX._listener?.Reset();
             foreach (BluetoothDevice meter in loaded)
                 meter.Gatt.Disconnect();
+            VerioHelper.last_request_record = 0;
+            VerioHelper.last_received_record = 0;
+            VerioHelper.highest_record_number = -1;
+            VerioHelper.number_of_records = -1;
             // The platform as MainActivity initialises it, with the app's assembly loaded.
             Xamarin.Forms.Forms.Init(new Droid.MainActivity(), null);
             string documents = Directory.CreateTempSubdirectory("ralnevex").FullName;
