@@ -247,9 +247,11 @@ namespace InTheHand.Bluetooth
                 return;
             device.RaiseConnectionChanged("Disconnecting");
             IsConnected = false;
-            foreach (var s in device.Meter.Services)
-                foreach (var c in s.Characteristics)
-                    c.Notifying = false;
+            // A bonded meter keeps its subscriptions across connections, as BLE bonds do.
+            if (!device.Meter.Paired)
+                foreach (var s in device.Meter.Services)
+                    foreach (var c in s.Characteristics)
+                        c.Notifying = false;
             device.RaiseConnectionChanged("Disconnected");
             device.RaiseDisconnected();
         }

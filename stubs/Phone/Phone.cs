@@ -129,6 +129,7 @@ namespace Phone
                     targets.Clear();
                     var screen = new StringBuilder();
                     DrawScreen(screen);
+                    DrawNotices(screen);
                     return screen.ToString();
                 }
                 catch (Exception) when (attempt < 5)
@@ -196,8 +197,13 @@ namespace Phone
             Page page = Xamarin.Forms.Application.Current.MainPage;
             if (page is NavigationPage navigation)
                 page = navigation.CurrentPage;
-            screen.AppendLine("== " + (string.IsNullOrEmpty(page.Title) ? "ACTIVATE BLE" : page.Title) + " ==");
+            screen.AppendLine("== " + (string.IsNullOrEmpty(page.Title) ? "ACTIVATE BLE" : page.Title) + " ==   (Bluetooth " + (Bluetooth.IsAvailable ? "on" : "off") + ")");
             DrawElement(screen, page, "");
+        }
+
+        /// <summary>What the system shows over any screen: toasts, and the PIN a meter was given.</summary>
+        void DrawNotices(StringBuilder screen)
+        {
             lock (Toast.Shown)
             {
                 foreach (string toast in Toast.Shown)
