@@ -74,7 +74,7 @@ namespace InTheHand.Bluetooth
         }
 
         /// <summary>Starts an LE scan: every in-range meter that is not connected advertises once a second.</summary>
-        public static Task<BluetoothLEScan> RequestLEScanAsync(BluetoothLEScanOptions options = null)
+        public static Task<BluetoothLEScan> RequestLEScanAsync()
         {
             lock (meters)
             {
@@ -88,25 +88,10 @@ namespace InTheHand.Bluetooth
             foreach (var m in InRange().Where(m => !m.Gatt.IsConnected))
                 AdvertisementReceived?.Invoke(null, new BluetoothAdvertisingEvent(m));
         }
-
-        internal static void StopScan()
-        {
-            lock (meters)
-            {
-                advertiser?.Dispose();
-                advertiser = null;
-            }
-        }
-    }
-
-    public class BluetoothLEScanOptions
-    {
-        public bool AcceptAllAdvertisements { get; set; }
     }
 
     public class BluetoothLEScan
     {
-        public void Stop() => Bluetooth.StopScan();
     }
 
     public class RequestDeviceOptions
@@ -118,7 +103,6 @@ namespace InTheHand.Bluetooth
     {
         internal BluetoothAdvertisingEvent(BluetoothDevice device) { Device = device; }
         public BluetoothDevice Device { get; }
-        public string Name => Device.Name;
     }
 
     public struct BluetoothUuid
@@ -127,7 +111,6 @@ namespace InTheHand.Bluetooth
         BluetoothUuid(Guid value) { this.value = value; }
         public static implicit operator BluetoothUuid(Guid guid) => new BluetoothUuid(guid);
         public static implicit operator Guid(BluetoothUuid uuid) => uuid.value;
-        public override string ToString() => value.ToString();
     }
 
     public class BluetoothDevice
@@ -289,8 +272,6 @@ namespace InTheHand.Bluetooth
             Service = service;
         }
 
-        public BluetoothUuid Uuid => Service.Uuid;
-
         internal GattCharacteristic Characteristic(Guid uuid)
         {
             lock (characteristics)
@@ -325,8 +306,6 @@ namespace InTheHand.Bluetooth
             this.simulated = simulated;
         }
 
-        public BluetoothUuid Uuid => simulated.Uuid;
-        public GattService Service => service;
         public byte[] Value { get; private set; }
 
         public event EventHandler<GattCharacteristicValueChangedEventArgs> CharacteristicValueChanged;
@@ -359,8 +338,6 @@ namespace InTheHand.Bluetooth
             return Task.CompletedTask;
         }
 
-        public Task WriteValueWithoutResponseAsync(byte[] value) => WriteValueWithResponseAsync(value);
-
         public Task StartNotificationsAsync()
         {
             Connected();
@@ -368,12 +345,6 @@ namespace InTheHand.Bluetooth
             simulated.Notifying = true;
             if (simulated.OnSubscribe != null)
                 service.Device.Notify(simulated.OnSubscribe, service);
-            return Task.CompletedTask;
-        }
-
-        public Task StopNotificationsAsync()
-        {
-            simulated.Notifying = false;
             return Task.CompletedTask;
         }
 

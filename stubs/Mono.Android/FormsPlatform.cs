@@ -28,15 +28,12 @@ namespace Xamarin.Forms
 
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
-
         public static void Init(Context activity, Bundle bundle)
         {
             Device.PlatformServices = new Xamarin.Forms.Platform.Android.HeadlessPlatformServices();
             Device.Info = new Xamarin.Forms.Platform.Android.HeadlessDeviceInfo();
             DependencyService.Register<ISystemResourcesProvider, Xamarin.Forms.Platform.Android.HeadlessSystemResources>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
-            IsInitialized = true;
         }
     }
 }
@@ -108,8 +105,6 @@ namespace Xamarin.Forms.Platform.Android
     {
         Application application;
         bool started;
-
-        public Application Application => application;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {

@@ -13,20 +13,12 @@ namespace Xamarin.Essentials
 
     public static class Platform
     {
-        /// <summary>The activity Essentials was initialised with.</summary>
-        public static object CurrentActivity { get; private set; }
-
         public static void Init(object activity, object bundle)
         {
-            CurrentActivity = activity;
         }
-
-        /// <summary>The last permission results handed on by the activity.</summary>
-        public static int[] LastPermissionResults { get; private set; }
 
         public static void OnRequestPermissionsResult<TPermission>(int requestCode, string[] permissions, TPermission[] grantResults) where TPermission : struct, Enum
         {
-            LastPermissionResults = Array.ConvertAll(grantResults, g => Convert.ToInt32(g));
         }
     }
 }
