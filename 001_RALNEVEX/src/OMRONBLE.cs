@@ -180,8 +180,8 @@ namespace RALNEVEX
                 time[5] = (byte)(now.Minute);
                 time[6] = (byte)(now.Second);
                 // DayOfWeek counts Sunday as 0; this maps Monday to 1 and Sunday to 7, e.g. Sunday
-                // gives (0 + 5) % 7 + 1 = 7.
-                time[7] = (byte)(((int)now.DayOfWeek + 5) % 7 + 1);
+                // gives (0 + 6) % 7 + 1 = 7.
+                time[7] = (byte)(((int)now.DayOfWeek + 6) % 7 + 1);
                 // Milliseconds are scaled to 1/256 of a second, e.g. 500 ms gives 128.
                 time[8] = (byte)(now.Millisecond * 256 / 1000);
                 time[9] = (byte)(0x01);

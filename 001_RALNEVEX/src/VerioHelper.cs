@@ -7,7 +7,7 @@ using InTheHand.Bluetooth;
 namespace RALNEVEX
 {
     /// <summary>
-    /// The OneTouch Verio Flex's binary protocol (see shared/verio-protocol.md): packets
+    /// The OneTouch Verio Flex's binary protocol: packets
     /// STX len-lo len-hi 04 message ETX crc-lo crc-hi, split into notifications of at most 20
     /// bytes behind a header byte, acknowledged with 0x81. Its owner (OneTouchBLE or
     /// OneTouchVerioFlex.Device) has commandWriter, waitingForACK, waitingForData and AddToQueue.

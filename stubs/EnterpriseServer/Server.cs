@@ -107,8 +107,8 @@ namespace EnterpriseServer
             int patientId = assignments.TryGetValue(serial, out int id) ? id : -1;
             Patient patient = data.Patients.FirstOrDefault(p => p.PatientID == patientId);
             if (patient == null || user == null || (user.PatientId > 0 && user.PatientId != patientId))
-                return new { IsSuccess = true, SerialNumber = serial, PatientId = -1 };
-            return new { IsSuccess = true, SerialNumber = serial, PatientId = patient.PatientID, Firstname = patient.FirstName, Lastname = patient.LastName, VisibleId = patient.VisibleID };
+                return new { IsSuccess = true, PatientId = -1 };
+            return new { IsSuccess = true, PatientId = patient.PatientID, Firstname = patient.FirstName, Lastname = patient.LastName, VisibleId = patient.VisibleID };
         }
 
         public object Device(string session, JsonObject device)

@@ -106,14 +106,20 @@ namespace RALNEVEX.Tests
             var meter = World.Meter("BLEsmart_00000116");
             var second = meter.SelectToken("Services[3].Characteristics[0].OnSubscribe[1]");
             second["Value"] = "1E 87 00 58 00 68 00 E8 07 00 11 14 05 00 48 00 01 00 00";
+            // Values are SFLOATs: a systolic of 260 is 04 01.
+            var high = second.DeepClone();
+            high["Value"] = "1E 04 01 96 00 BB 00 E8 07 05 12 06 00 00 6E 00 01 00 00";
+            second.AddAfterSelf(high);
             var view = Capturing<BLEDevices.OmronBP7450.DeviceView>("OmronBP7450", meter);
-            World.Until(() => view.LVViewData.Count == 2);
+            World.Until(() => view.LVViewData.Count == 3);
 
             var good = view.LVViewData[0];
             Assert.Equal("128/82 97 68 05-17-2024 08:30 False", $"{good.Systolic}/{good.Diastolic} {good.MeanArterialPressure} {good.PulseRate} {good.CaptureDateTime} {good.ErroredDate}");
             var errored = view.LVViewData[1];
             Assert.True(errored.ErroredDate);
             Assert.Equal(135, errored.Systolic);
+            var over255 = view.LVViewData[2];
+            Assert.Equal("260/150 187 110 05-18-2024 06:00", $"{over255.Systolic}/{over255.Diastolic} {over255.MeanArterialPressure} {over255.PulseRate} {over255.CaptureDateTime}");
             Assert.InRange(DateTime.ParseExact(errored.CaptureDateTime, MainPageOriginal.DateTimeDisplayFormat, CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
             Assert.All(view.LVViewData, x => Assert.Equal("28-FF-9A-00-00-E1-A4-C3", x.SerialNumber));
             Assert.Single(Dal.OmronStore.GetAllPendingUploads(), o => o.ErroredDate);

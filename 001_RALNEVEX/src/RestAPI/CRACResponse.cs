@@ -20,7 +20,6 @@ namespace RALNEVEX.RestAPI.CRACResponse
     /// <summary>A meter and the patient it is assigned to (PatientId 0 or less: nobody).</summary>
     public class DeviceResponse : Response
     {
-        public string SerialNumber { get; set; }
         public int PatientId { get; set; }
         public string Firstname { get; set; }
         public string Lastname { get; set; }

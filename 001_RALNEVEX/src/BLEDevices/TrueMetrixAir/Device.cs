@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using InTheHand.Bluetooth;
+using InTheHand;
 
 
 namespace RALNEVEX.BLEDevices.TrueMetrixAir

@@ -16,14 +16,12 @@ namespace RALNEVEX.Droid
         private readonly IAppUpdateManager appUpdateManager;
         private readonly Activity activity;
         private readonly int updateRequest;
-        private readonly Intent intent;
 
         public AppUpdateSuccessListener(IAppUpdateManager appUpdateManager, Activity activity, int updateRequest, Intent intent)
         {
             this.appUpdateManager = appUpdateManager;
             this.activity = activity;
             this.updateRequest = updateRequest;
-            this.intent = intent;
         }
 
         public void OnSuccess(Java.Lang.Object result)
