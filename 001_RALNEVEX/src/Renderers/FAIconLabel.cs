@@ -13,9 +13,4 @@ namespace RALNEVEX.Renderers
             public const string Sort_19Down = "\uf162";
         }
     }
-
-    /// <summary>An entry drawn with a coloured bottom line by its Android renderer.</summary>
-    public class EntryWithBottomLineColor : Entry
-    {
-    }
 }

@@ -49,16 +49,75 @@ namespace RALNEVEX.DataModels.ModelMethods
         }
     }
 
-    public class OmronMethods : ReadingMethods<Omron> { public OmronMethods(SQLiteConnection db) : base(db) { } }
-    public class OneTouchMethods : ReadingMethods<OneTouch> { public OneTouchMethods(SQLiteConnection db) : base(db) { } }
-    public class ForaPremiumV10Methods : ReadingMethods<ForaPremiumV10> { public ForaPremiumV10Methods(SQLiteConnection db) : base(db) { } }
-    public class ReliOnPremierBLUMethods : ReadingMethods<ReliOnPremierBLU> { public ReliOnPremierBLUMethods(SQLiteConnection db) : base(db) { } }
-    public class TrueMetrixAirMethods : ReadingMethods<TrueMetrixAir> { public TrueMetrixAirMethods(SQLiteConnection db) : base(db) { } }
-    public class IndieHealth51_1490Methods : ReadingMethods<IndieHealth51_1490> { public IndieHealth51_1490Methods(SQLiteConnection db) : base(db) { } }
-    public class IndieHealth51_102Methods : ReadingMethods<IndieHealth51_102> { public IndieHealth51_102Methods(SQLiteConnection db) : base(db) { } }
-    public class IndieHealthTS42BMethods : ReadingMethods<IndieHealthTS42B> { public IndieHealthTS42BMethods(SQLiteConnection db) : base(db) { } }
-    public class ChoiceMMedMD300CI218Methods : ReadingMethods<ChoiceMMedMD300CI218> { public ChoiceMMedMD300CI218Methods(SQLiteConnection db) : base(db) { } }
-    public class OhCareLiteIGM_1003FMethods : ReadingMethods<OhCareLiteIGM_1003F> { public OhCareLiteIGM_1003FMethods(SQLiteConnection db) : base(db) { } }
+    public class OmronMethods : ReadingMethods<Omron>
+    {
+        public OmronMethods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class OneTouchMethods : ReadingMethods<OneTouch>
+    {
+        public OneTouchMethods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class ForaPremiumV10Methods : ReadingMethods<ForaPremiumV10>
+    {
+        public ForaPremiumV10Methods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class ReliOnPremierBLUMethods : ReadingMethods<ReliOnPremierBLU>
+    {
+        public ReliOnPremierBLUMethods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class TrueMetrixAirMethods : ReadingMethods<TrueMetrixAir>
+    {
+        public TrueMetrixAirMethods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class IndieHealth51_1490Methods : ReadingMethods<IndieHealth51_1490>
+    {
+        public IndieHealth51_1490Methods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class IndieHealth51_102Methods : ReadingMethods<IndieHealth51_102>
+    {
+        public IndieHealth51_102Methods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class IndieHealthTS42BMethods : ReadingMethods<IndieHealthTS42B>
+    {
+        public IndieHealthTS42BMethods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class ChoiceMMedMD300CI218Methods : ReadingMethods<ChoiceMMedMD300CI218>
+    {
+        public ChoiceMMedMD300CI218Methods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
+
+    public class OhCareLiteIGM_1003FMethods : ReadingMethods<OhCareLiteIGM_1003F>
+    {
+        public OhCareLiteIGM_1003FMethods(SQLiteConnection db) : base(db)
+        {
+        }
+    }
 
     public class BLEPairedDeviceMethods
     {
