@@ -12,30 +12,12 @@ namespace RALNEVEX.Tests
     public class AndroidTests
     {
         [Fact]
-        public void TheUpdateListenerStartsTheFlowOnlyWhenAnUpdateIsAvailable()
+        public void AnUpdateIsOfferedAtStartItsResultToastedAndADeclinedOrFailedOneOfferedAgain()
         {
             World.Fresh();
-            var activity = World.Start().Activity;
-            IAppUpdateManager manager = AppUpdateManagerFactory.Create(activity);
-            AppUpdateManagerFactory.StartedFlows.Clear();
-
-            AppUpdateManagerFactory.UpdateAvailable = false;
-            manager.AppUpdateInfo.AddOnSuccessListener(new AppUpdateSuccessListener(manager, activity, 99999, activity.Intent));
-            Assert.Empty(AppUpdateManagerFactory.StartedFlows);
-
             AppUpdateManagerFactory.UpdateAvailable = true;
-            manager.AppUpdateInfo.AddOnSuccessListener(new AppUpdateSuccessListener(manager, activity, 99999, activity.Intent));
+            var activity = World.Start().Activity;
             Assert.Equal(99999, Assert.Single(AppUpdateManagerFactory.StartedFlows).requestCode);
-            AppUpdateManagerFactory.UpdateAvailable = false;
-        }
-
-        [Fact]
-        public void TheUpdateFlowsResultIsToastedAndADeclinedOrFailedUpdateIsOfferedAgain()
-        {
-            World.Fresh();
-            var activity = World.Start().Activity;
-            AppUpdateManagerFactory.UpdateAvailable = true;
-            Toast.Shown.Clear();
 
             foreach (var (result, toast, again) in new[] { (Result.Ok, "App updated", false), (Result.Canceled, "This is a required update.", true), (Result.FirstUser, "In app update failed", true) })
             {
@@ -44,7 +26,6 @@ namespace RALNEVEX.Tests
                 Assert.Equal(toast, Toast.Shown.Last());
                 Assert.Equal(again, AppUpdateManagerFactory.StartedFlows.Any());
             }
-            AppUpdateManagerFactory.UpdateAvailable = false;
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
 using RALNEVEX.BLEDevices;
 using RALNEVEX.DataModels.Models;
 using Xunit;
@@ -24,15 +25,46 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
-        public void ForaReadingsReachTheListAndTheStore()
+        public void ForaReadingsStayListedAndPendingUntilTheServerAtTheSavedAddressAcceptsThem()
         {
             var view = Capturing<BLEDevices.ForaPremiumV10.DeviceView>("ForaPremiumV10", World.Meter("FORA PREMIUM V10"));
+            var output = World.Output();
             World.Until(() => view.LVViewData.Count == 2);
 
             Assert.Equal(new[] { "105 mg/dl 05-17-2024 07:15", "140 mg/dl 05-18-2024 12:40" }, view.LVViewData.Select(x => x.dGlucose + " " + x.CaptureDateTime));
             Assert.All(view.LVViewData, x => Assert.Equal("1234567890ABCDEF", x.SerialNumber));
+            // An upload failed: the server cannot be reached yet.
+            World.Until(() => output.ToString().Contains("route=api/readings/ForaPremiumV10"));
+            Assert.Equal(2, view.LVViewData.Count);
             Assert.Equal(2, Dal.ForaPremiumV10Store.GetAllPendingUploads().Count);
-            World.Until(() => view.statusHandler.Status == "Connected: 1234567890ABCDEF" || view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+
+            var state = World.Server(out WebApplication server);
+            using (server)
+            {
+                World.Until(() => view.LVViewData.Count == 0);
+                Assert.Equal(new[] { 105, 140 }, state.Readings.Select(r => (int)r.reading["Glucose"]).OrderBy(g => g));
+                Assert.Empty(Dal.ForaPremiumV10Store.GetAllPendingUploads());
+            }
+        }
+
+        [Fact]
+        public void PairDevicesPairsARowsMeterAndRefusesTheWrongMeterPicked()
+        {
+            World.Fresh(World.Meter("FORA PREMIUM V10"), World.Meter("51-1490-BT 0042"));
+            var phone = World.Start();
+            World.Tap(phone, "(tap area");
+            World.Tap(phone, "Pair Devices");
+            var bloodPressure = Devices.listOfDevices.OfType<BLEDevices.IndieHealth51_1490.DeviceView>().Single();
+            var fora = Devices.listOfDevices.OfType<BLEDevices.ForaPremiumV10.DeviceView>().Single();
+
+            World.Tap(phone, "(Button) Pair Device", "Indie Health BP 51-1490");
+            World.Tap(phone, "FORA PREMIUM V10");
+            World.Until(() => bloodPressure.statusHandler.Status == StatusHandler.Strings.WrongDeviceSelected.Value);
+
+            World.Tap(phone, "(Button) Pair Device", "Fora Premium V10");
+            World.Until(() => fora.statusHandler.Status == StatusHandler.Strings.PairSuccess.Value, 30);
+            Assert.True(Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType("ForaPremiumV10"));
+            Assert.False(Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType("IndieHealth51_1490"));
         }
 
         [Fact]
@@ -61,12 +93,12 @@ namespace RALNEVEX.Tests
         public void AMeterThatDropsTheLinkMidTransferKeepsWhatArrived()
         {
             var meter = World.Meter("TRUEAIR 7731");
-            meter["NotifyDelayMs"] = 600;
-            meter["DisconnectAfterMs"] = 1000;
+            // The first reading comes 2 s after the request, the link drops at 3 s, the second would come at 4 s.
+            meter["NotifyDelayMs"] = 2000;
+            meter["DisconnectAfterMs"] = 3000;
             var view = Capturing<BLEDevices.TrueMetrixAir.DeviceView>("TrueMetrixAir", meter);
             World.Until(() => view.LVViewData.Count == 1);
             World.Until(() => view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
-            Thread.Sleep(800);
 
             Assert.Equal(95, Assert.Single(view.LVViewData).Glucose);
             Assert.Single(Dal.TrueMetrixAirStore.GetAllPendingUploads());
@@ -159,10 +191,10 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
-        public void PairingAProfileMeterRecordsItsTypeOnceTheSystemHasPairedIt()
+        public async Task PairingAProfileMeterRecordsItsTypeOnceTheSystemHasPairedIt()
         {
             var view = Capturing<BLEDevices.IndieHealth51_102.DeviceView>(null, World.Meter("51-102 S3"));
-            view.SwitchViewMode(BLEDevice.ViewMode.Pairing).Wait();
+            await view.SwitchViewMode(BLEDevice.ViewMode.Pairing);
             World.Handler(view, "PairTapped", null);
             World.Until(() => view.statusHandler.Status == StatusHandler.Strings.PairSuccess.Value);
 

@@ -1,100 +1,137 @@
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
-using RALNEVEX.RestAPI.CRACRequest;
+using Newtonsoft.Json.Linq;
+using RALNEVEX.SettingPages;
 using Xamarin.Forms;
 using Xunit;
 
 namespace RALNEVEX.Tests
 {
+    /// <summary>The settings pages that talk to the server stand-in, reached as a user reaches them.</summary>
     public class ServerTests
     {
-        [Fact]
-        public void AnUploadedReadingIsAcceptedAndOneWithoutSerialNumberIsRefused()
-        {
-            World.Fresh();
-            World.Start();
-            var state = World.Server(out WebApplication server);
-            using (server)
-            {
-                var accepted = CRACMethods.SubmitOneTouch(new OneTouchRequest { CaptureDateTime = "05-17-2024 07:30", Glucose = 112, SerialNumber = "XFW2345DK" }, Security.SOEURL).Result;
-                var refused = CRACMethods.SubmitOneTouch(new OneTouchRequest { CaptureDateTime = "05-17-2024 07:31", Glucose = 113 }, Security.SOEURL).Result;
+        static Page Current => ((NavigationPage)Application.Current.MainPage).CurrentPage;
 
-                Assert.True(accepted.IsSuccess);
-                Assert.False(refused.IsSuccess);
-                var (kind, reading) = Assert.Single(state.Readings);
-                Assert.Equal("OneTouch", kind);
-                Assert.Equal(112, (int)reading["Glucose"]);
-            }
+        /// <summary>A meter the system has paired (bonded), so pages list it by its Bluetooth name.</summary>
+        static JObject Bonded(string name)
+        {
+            var meter = World.Meter(name);
+            meter["Paired"] = true;
+            return meter;
         }
 
-        [Fact]
-        public void AServerThatCannotBeReachedGivesAFailedResponse()
+        /// <summary>The app with the server stand-in at its saved address, on the log-in page that Settings' assign button opens.</summary>
+        static Phone.PhoneHost AtLogIn(out WebApplication server, params JObject[] meters)
         {
-            World.Fresh();
-            World.Start();
-            var response = CRACMethods.SubmitForaPremiumV10(new ForaPremiumV10Request { CaptureDateTime = "05-17-2024 07:30", SerialNumber = "S" }, "http://127.0.0.1:9").Result;
-            Assert.False(response.IsSuccess);
+            World.Fresh(meters);
+            World.Server(out server);
+            var phone = World.Start();
+            World.Tap(phone, "(tap area");
+            World.Tap(phone, "Assign Paired Device(s) to Patient(s)");
+            return phone;
+        }
+
+        static void LogIn(Phone.PhoneHost phone, string user, string password)
+        {
+            World.Type(phone, "(User name)", user);
+            World.Type(phone, "(Password)", password);
+            World.Tap(phone, "Log In");
         }
 
         [Fact]
         public void LogInIsRefusedForAWrongPasswordAndAnEmptyField()
         {
-            World.Fresh();
-            World.Start();
-            World.Server(out WebApplication server);
+            var phone = AtLogIn(out WebApplication server);
             using (server)
             {
-                var page = new SettingPages.LoginPage();
-                Application.Current.MainPage.Navigation.PushAsync(page).Wait();
-                var user = page.FindByName<Entry>("userNameEntry");
+                var page = Assert.IsType<LoginPage>(Current);
                 var password = page.FindByName<Entry>("passwordEntry");
                 var message = page.FindByName<Label>("messageLabel");
 
-                user.Text = "nurse";
-                World.Handler(page, "Login_Tapped", null);
+                World.Type(phone, "(User name)", "nurse");
+                World.Tap(phone, "Log In");
                 Assert.Equal(Color.Red, password.TextColor);
-                Assert.Contains("password", message.Text);
+                Assert.Equal("Enter your user name and password.", message.Text);
 
-                password.Text = "wrong";
+                World.Type(phone, "(Password)", "wrong");
                 Assert.Equal(Color.Black, password.TextColor);
-                World.Handler(page, "Login_Tapped", null);
+                World.Tap(phone, "Log In");
                 World.Until(() => message.Text == "Wrong user name or password.");
                 Assert.Null(Security.CurrentUser);
 
-                password.Text = "care2024";
-                World.Handler(page, "Login_Tapped", null);
-                World.Until(() => ((NavigationPage)Application.Current.MainPage).CurrentPage is SettingPages.SelectSitePage);
+                World.Type(phone, "*****", "care2024");
+                World.Tap(phone, "Log In");
+                World.Until(() => Current is SelectSitePage);
             }
         }
 
         [Fact]
-        public void AssigningAndUnassigningThroughTheAssignPageChangesTheRowAndTheServerNamesThePatient()
+        public void StaffPickASiteThenAPatientSortedByNameOrVisibleIdToAssignTo()
         {
-            World.Fresh();
-            World.Start();
+            var phone = AtLogIn(out WebApplication server);
+            using (server)
+            {
+                LogIn(phone, "nurse", "care2024");
+                World.Until(() => Current is SelectSitePage sites && sites.Sites.Count == 2);
+                Assert.Equal(new[] { "Harbor Health Center", "North Clinic" }, ((SelectSitePage)Current).Sites.Select(s => s.Name));
+
+                World.Tap(phone, "North Clinic");
+                World.Until(() => Current is SelectPatientPage patients && patients.Patients.Count == 3);
+                var page = (SelectPatientPage)Current;
+                Assert.Equal(new[] { "Baker", "Doe, John", "Smith, Ann" }, page.Patients.Select(p => p.LastAndFirstname));
+                World.Tap(phone, "Visible ID");
+                Assert.Equal(new[] { "A-03", "A-17", "B-20" }, page.Patients.Select(p => p.VisibleId));
+                World.Tap(phone, "Lastname, Firstname");
+                Assert.Equal(new[] { "Baker", "Doe, John", "Smith, Ann" }, page.Patients.Select(p => p.LastAndFirstname));
+
+                World.Tap(phone, "Smith, Ann");
+                World.Until(() => Current is AssignDevicesPage);
+                Assert.Equal("Assign Devices to Smith, Ann (A-17)", Current.Title);
+                Assert.Equal(101, Security.CurrentPatientID);
+            }
+        }
+
+        [Fact]
+        public void APatientAssignsAPairedMeterToThemselvesAndUnassignsIt()
+        {
+            var phone = AtLogIn(out WebApplication server, Bonded("FORA PREMIUM V10"));
+            using (server)
+            {
+                LogIn(phone, "jdoe", "walk4health");
+                World.Until(() => Current is AssignDevicesPage assign && assign.LVViewData.Count == 1, 30);
+                var page = (AssignDevicesPage)Current;
+                var row = page.LVViewData.Single();
+                Assert.Equal("Assign Devices to Doe, John (A-03)", page.Title);
+                Assert.Equal("FORA PREMIUM V10 1234567890ABCDEF No Assign", $"{row.Name} {row.SerialNumber} {row.IsAssignedToCurrentPatient} {row.AssignText}");
+
+                // The row changes by what the server answers.
+                World.Tap(phone, "(Button) Assign");
+                World.Until(() => row.AssignText == "Un-Assign");
+                Assert.Equal("Yes Doe, John (A-03)", row.IsAssignedToCurrentPatient + " " + row.AssignedTo);
+
+                World.Tap(phone, "(Button) Un-Assign");
+                World.Until(() => row.AssignText == "Assign");
+                Assert.Equal("No", row.IsAssignedToCurrentPatient);
+            }
+        }
+
+        [Fact]
+        public void SerialNumbersOfPairedMetersAreListedAndRegisteredWithTheServer()
+        {
+            World.Fresh(Bonded("FORA PREMIUM V10"), Bonded("ReliOn 0C21"));
+            var output = World.Output();
             World.Server(out WebApplication server);
             using (server)
             {
-                var login = CRACMethods.Login(new LoginRequest { UserName = "nurse", Password = "care2024" }).Result;
-                Security.CurrentUser = login.Session;
-                Security.CurrentPatientID = 101;
-                Security.ChangeCurrentPatient("Ann", "Smith", "A-17");
-                var page = new SettingPages.AssignDevicesPage();
-                var row = new SettingPages.AssignDevicesPage.ViewData { Name = "FORA PREMIUM V10", SerialNumber = "1234567890ABCDEF" };
-                page.FillViewDataItems(row, CRACMethods.DeviceRequest(new DeviceRequest { SerialNumber = row.SerialNumber }, login.Session).Result).Wait();
-                page.AddViewData(row);
-                var button = new Button { BindingContext = row };
-                Assert.Equal("Assign", row.AssignText);
+                var phone = World.Start();
+                World.Tap(phone, "(tap area");
+                World.Tap(phone, "View Device Serial Number");
+                World.Until(() => Current is ViewDeviceSerialNumbersPage serials && serials.LVViewData.Count == 2, 30);
 
-                World.Handler(page, "AssignTapped", button);
-                World.Until(() => row.AssignText == "Un-Assign");
-                var device = CRACMethods.DeviceRequest(new DeviceRequest { SerialNumber = row.SerialNumber }, login.Session).Result;
-                Assert.Equal(101, device.PatientId);
-                Assert.Equal("Smith, Ann (A-17)", row.AssignedTo);
-
-                World.Handler(page, "AssignTapped", button);
-                World.Until(() => row.AssignText == "Assign");
-                Assert.True(CRACMethods.DeviceRequest(new DeviceRequest { SerialNumber = row.SerialNumber }, login.Session).Result.PatientId <= 0);
+                Assert.Equal(new[] { "FORA PREMIUM V10 1234567890ABCDEF", "ReliOn 0C21 ROP1234567" },
+                    ((ViewDeviceSerialNumbersPage)Current).LVViewData.Select(r => r.Name + " " + r.SerialNumber).OrderBy(x => x));
+                Assert.Contains("device registered 1234567890ABCDEF", output.ToString());
+                Assert.Contains("device registered ROP1234567", output.ToString());
             }
         }
     }

@@ -24,6 +24,8 @@ namespace RALNEVEX.Tests
             Assert.Contains(Android.Manifest.Permission.BluetoothConnect, ActivityCompat.PendingRequest.Value.permissions);
             var manager = (BluetoothManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.BluetoothService);
             Assert.True(manager.Adapter.IsEnabled);
+            // The store has no newer version: the update check at start offers none.
+            Assert.Empty(Xamarin.Google.Android.Play.Core.AppUpdate.AppUpdateManagerFactory.StartedFlows);
         }
 
         [Fact]

@@ -32,34 +32,22 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
-        public void ThePairedDeviceStoreAnswersByDeviceType()
-        {
-            World.Fresh();
-            World.Start();
-            Dal.BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = "TrueMetrixAir" });
-
-            Assert.True(Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType("TrueMetrixAir"));
-            Assert.False(Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType("ReliOnPremierBLU"));
-        }
-
-        [Fact]
         public void TheServerPageSavesTheAddressAndCancelShowsTheSavedOne()
         {
             World.Fresh();
-            World.Start();
+            var phone = World.Start();
             Assert.Equal(MainPageOriginal.SOEURL, Security.SOEURL);
-            var page = new SettingPages.ChangeEnterpriseServerPage();
-            Application.Current.MainPage.Navigation.PushAsync(page).Wait();
-            var entry = page.FindByName<Entry>("urlEntry");
-            var buttons = ((Grid)((StackLayout)((Frame)((StackLayout)page.Content).Children[0]).Content).Children[2]).Children.OfType<Button>().ToList();
+            for (int i = 0; i < 7; i++)
+                World.Tap(phone, "(tap area", "<U+F0C9>");
+            World.Tap(phone, "Change Enterprise Server Address");
 
-            entry.Text = "http://127.0.0.1:5080";
-            buttons[0].SendClicked();
+            World.Type(phone, "Entry: " + MainPageOriginal.SOEURL, "http://127.0.0.1:5080");
+            World.Tap(phone, "Save");
             Assert.Equal("http://127.0.0.1:5080", Security.SOEURL);
 
-            entry.Text = "http://typed.but.not.saved";
-            buttons[1].SendClicked();
-            Assert.Equal("http://127.0.0.1:5080", entry.Text);
+            World.Type(phone, "Entry: ", "http://typed.but.not.saved");
+            World.Tap(phone, "Cancel");
+            Assert.Contains("Entry: http://127.0.0.1:5080", phone.Draw());
             Assert.Equal("http://127.0.0.1:5080", Security.SOEURL);
         }
     }

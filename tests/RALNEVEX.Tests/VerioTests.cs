@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -8,72 +9,54 @@ namespace RALNEVEX.Tests
 {
     public class VerioTests
     {
-        const string TimeReply = "01 02 0C 00 04 06 40 03 DA 2D 03 BC AE";
         const string RecordFirstPart = "02 02 18 00 04 06 2A 01 00 2A 01 F8 C3 D9 2D 70 00 00 00 00";
 
         static byte[] Hex(string hex) => Convert.FromHexString(hex.Replace(" ", ""));
 
         /// <summary>MainPageOriginal's helper, writing to a simulated OneTouch meter.</summary>
-        static OneTouchBLE Owner()
+        static async Task<OneTouchBLE> Owner()
         {
             World.Fresh(World.Meter("OneTouch 3A4B"));
-            var service = World.Loaded[0].Gatt.GetPrimaryServiceAsync(new Guid("af9df7a1-e595-11e3-96b4-0002a5d5c51b")).Result;
-            return new OneTouchBLE(null) { commandWriter = service.GetCharacteristicAsync(new Guid("af9df7a2-e595-11e3-96b4-0002a5d5c51b")).Result };
+            var service = await World.Loaded[0].Gatt.GetPrimaryServiceAsync(new Guid("af9df7a1-e595-11e3-96b4-0002a5d5c51b"));
+            return new OneTouchBLE(null) { commandWriter = await service.GetCharacteristicAsync(new Guid("af9df7a2-e595-11e3-96b4-0002a5d5c51b")) };
         }
 
         [Fact]
-        public void ARecordReplySplitOverTwoNotificationsGivesItsGlucoseInPhoneTime()
+        public async Task ABadCrcGivesNothingAndIsNotAcknowledged()
         {
-            var owner = Owner();
+            var owner = await Owner();
             owner.waitingForData = true;
-            Assert.Null(VerioHelper.parseMessage(Hex(TimeReply), owner, "XFW2345DK").Result);
-            Assert.False(owner.waitingForData);
-
-            owner.waitingForData = true;
-            Assert.Null(VerioHelper.parseMessage(Hex(RecordFirstPart), owner, "XFW2345DK").Result);
-            Assert.True(owner.waitingForData);
-            var reading = VerioHelper.parseMessage(Hex("41 0B 00 03 68 94"), owner, "XFW2345DK").Result;
-
-            Assert.Equal(112, reading.mgdl);
-            Assert.Equal("XFW2345DK", reading.SerialNumber);
-            DateTime expected = DateTime.Now.AddHours(-4.5);
-            Assert.InRange(DateTime.ParseExact(reading.CaptureDateTime, MainPageOriginal.DateTimeDisplayFormat, CultureInfo.InvariantCulture), expected.AddMinutes(-2), expected);
-            Assert.False(owner.waitingForData);
-            Assert.Equal(1, VerioHelper.last_received_record);
-        }
-
-        [Fact]
-        public void ABadCrcGivesNothingAndIsNotAcknowledged()
-        {
-            var owner = Owner();
-            owner.waitingForData = true;
-            VerioHelper.parseMessage(Hex(RecordFirstPart), owner, "XFW2345DK").Wait();
-            Assert.Null(VerioHelper.parseMessage(Hex("41 0B 00 03 68 6B"), owner, "XFW2345DK").Result);
+            await VerioHelper.parseMessage(Hex(RecordFirstPart), owner, "XFW2345DK");
+            Assert.Null(await VerioHelper.parseMessage(Hex("41 0B 00 03 68 6B"), owner, "XFW2345DK"));
 
             Assert.True(owner.waitingForData);
             Assert.Equal(0, VerioHelper.last_received_record);
         }
 
         [Fact]
-        public void AnAckClearsTheWaitAndOnceTheCountIsKnownOneRequestPerRecordIsQueued()
+        public async Task AnAckClearsTheWaitAndOnceTheCountIsKnownOneRequestPerRecordIsQueued()
         {
-            var owner = Owner();
+            var owner = await Owner();
             owner.waitingForACK = true;
-            VerioHelper.parseMessage(new byte[] { 0x81 }, owner, "XFW2345DK").Wait();
+            await VerioHelper.parseMessage(new byte[] { 0x81 }, owner, "XFW2345DK");
             Assert.False(owner.waitingForACK);
 
-            VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 2A 01 03 1C A1"), owner, "XFW2345DK").Wait();
+            await VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 2A 01 03 1C A1"), owner, "XFW2345DK");
             Assert.Equal(298, VerioHelper.highest_record_number);
             Assert.Empty(owner.actionQueue);
 
-            VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 02 00 03 4A BD"), owner, "XFW2345DK").Wait();
-            VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 02 00 03 4A BD"), owner, "XFW2345DK").Wait();
+            await VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 02 00 03 4A BD"), owner, "XFW2345DK");
+            await VerioHelper.parseMessage(Hex("01 02 0A 00 04 06 02 00 03 4A BD"), owner, "XFW2345DK");
             Assert.Equal(2, VerioHelper.number_of_records);
             Assert.Equal(2, VerioHelper.last_request_record);
             Assert.Equal(new[] { "VerioHelper.getRecordCMD(0)", "VerioHelper.getRecordCMD(1)" }, owner.actionQueue.Select(a => a.description));
             Assert.All(owner.actionQueue, a => Assert.True(a.waitForACK && a.waitForData));
         }
+    }
 
+    /// <summary>MainPageOriginal's loops run for the life of the process, so this test runs last (World.LastCollection).</summary>
+    public class MainPageOriginalTests
+    {
         [Fact]
         public void MainPageOriginalListsBothMetersReadingsAndUploadsThem()
         {
@@ -83,6 +66,7 @@ namespace RALNEVEX.Tests
             World.Fresh(omron, oneTouch);
             var state = World.Server(out WebApplication server);
             // The page uploads to the address it names; here that points at the server stand-in.
+            string named = MainPageOriginal.SOEURL;
             MainPageOriginal.SOEURL = Security.SOEURL;
             try
             {
@@ -100,9 +84,7 @@ namespace RALNEVEX.Tests
             }
             finally
             {
-                // The page keeps its (now closed) local address and looks for its meters again whenever they let go: let it find none.
-                World.Fresh();
-                System.Threading.Thread.Sleep(1500);
+                MainPageOriginal.SOEURL = named;
             }
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using InTheHand.Bluetooth;
 using Microsoft.AspNetCore.Builder;
@@ -10,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("RALNEVEX.Tests.World+LastCollection", "RALNEVEX.Tests")]
 
 namespace RALNEVEX.Tests
 {
@@ -28,6 +30,7 @@ namespace RALNEVEX.Tests
         }
 
         static IReadOnlyList<BluetoothDevice> loaded = new List<BluetoothDevice>();
+        static readonly TextWriter stdout = Console.Out, stderr = Console.Error;
 
         /// <summary>The simulated meters of the current test.</summary>
         public static IReadOnlyList<BluetoothDevice> Loaded => loaded;
@@ -56,6 +59,16 @@ namespace RALNEVEX.Tests
             loaded = Bluetooth.Load(devices);
             Bluetooth.IsAvailable = true;
             AndroidX.Core.App.ActivityCompat.Granted.Clear();
+            // What the system and the store kept from the last test.
+            Xamarin.Google.Android.Play.Core.AppUpdate.AppUpdateManagerFactory.UpdateAvailable = false;
+            lock (Xamarin.Google.Android.Play.Core.AppUpdate.AppUpdateManagerFactory.StartedFlows)
+                Xamarin.Google.Android.Play.Core.AppUpdate.AppUpdateManagerFactory.StartedFlows.Clear();
+            lock (Android.Widget.Toast.Shown)
+                Android.Widget.Toast.Shown.Clear();
+            foreach (var dialog in Android.App.AlertDialog.Open.ToList())
+                dialog.Dismiss();
+            Console.SetOut(stdout);
+            Console.SetError(stderr);
             ((Android.Bluetooth.BluetoothManager)new Android.App.Application().GetSystemService(Android.Content.Context.BluetoothService)).Adapter.IsEnabled = false;
             return documents;
         }
@@ -89,6 +102,61 @@ namespace RALNEVEX.Tests
                 Assert.True(DateTime.Now < end, "timed out waiting");
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Taps what the phone draws holding the text (or the row or tap area around it), the first below the line holding after.</summary>
+        public static void Tap(Phone.PhoneHost phone, string text, string after = "") => Act(phone, "tap", text, after, "");
+
+        /// <summary>Types into the entry the phone draws holding the text (its placeholder or its text).</summary>
+        public static void Type(Phone.PhoneHost phone, string entry, string text) => Act(phone, "type", entry, "", " " + text);
+
+        static void Act(Phone.PhoneHost phone, string command, string text, string after, string typed)
+        {
+            int number = 0;
+            Until(() => (number = Number(phone.Draw().Split('\n'), text, after)) > 0);
+            phone.Run(command + " " + number + typed);
+        }
+
+        static int Number(string[] lines, string text, string after)
+        {
+            int from = Array.FindIndex(lines, l => l.Contains(after));
+            for (int at = from; at >= 0 && at < lines.Length; at++)
+            {
+                if (!lines[at].Contains(text))
+                    continue;
+                for (int i = at; i >= from; i--)
+                {
+                    Match number = Regex.Match(lines[i], @"^\s*\[(\d+)\]");
+                    if (number.Success)
+                        return int.Parse(number.Groups[1].Value);
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>What is written to standard output and error from now on: the server stand-in's lines, AppCenter's errors.</summary>
+        public static StringWriter Output()
+        {
+            var output = new Lines();
+            Console.SetOut(output);
+            Console.SetError(output);
+            return output;
+        }
+
+        /// <summary>Whole lines from several threads, read while they are written.</summary>
+        class Lines : StringWriter
+        {
+            public override void Write(char value) { lock (this) base.Write(value); }
+            public override void Write(string value) { lock (this) base.Write(value); }
+            public override void WriteLine(string value) { lock (this) base.WriteLine(value); }
+            public override string ToString() { lock (this) return base.ToString(); }
+        }
+
+        /// <summary>Runs MainPageOriginal's test after every other: nothing ends the loops that page starts.</summary>
+        public class LastCollection : ITestCollectionOrderer
+        {
+            public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> testCollections)
+                => testCollections.OrderBy(c => c.DisplayName.EndsWith(nameof(MainPageOriginalTests)));
         }
 
         /// <summary>Calls an event handler of the first commit's pages, as a tap would.</summary>
