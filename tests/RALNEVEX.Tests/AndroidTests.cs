@@ -1,7 +1,6 @@
 using System.Linq;
 using Android.App;
 using Android.Widget;
-using RALNEVEX.Droid;
 using RALNEVEX.Droid.Renderers;
 using Xamarin.Forms;
 using Xamarin.Google.Android.Play.Core.AppUpdate;

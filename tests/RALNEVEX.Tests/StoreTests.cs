@@ -1,7 +1,5 @@
-using System.Linq;
 using RALNEVEX.BLEDevices;
 using RALNEVEX.DataModels.Models;
-using Xamarin.Forms;
 using Xunit;
 
 namespace RALNEVEX.Tests
