@@ -128,6 +128,8 @@ namespace InTheHand.Bluetooth
 
         public string Id => Meter.Id;
         public string Name => Meter.Name;
+        /// <summary>For a test: the meter comes into range or leaves it.</summary>
+        public bool InRange { get => Meter.InRange; set => Meter.InRange = value; }
         public RemoteGattServer Gatt { get; }
 
         public event EventHandler GattServerDisconnected;

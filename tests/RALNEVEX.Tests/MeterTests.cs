@@ -105,6 +105,23 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
+        public void PairedMetersOutOfRangeAtStartAreConnectedOnceInRange()
+        {
+            var bloodPressure = World.Meter("51-1490-BT 0042");
+            var oneTouch = World.Meter("OneTouch 3A4B");
+            bloodPressure["Paired"] = oneTouch["Paired"] = true;
+            bloodPressure["InRange"] = oneTouch["InRange"] = false;
+            var view = Capturing<BLEDevices.IndieHealth51_1490.DeviceView>("IndieHealth51_1490", bloodPressure, oneTouch);
+            var verio = Devices.listOfDevices.OfType<BLEDevices.OneTouchVerioFlex.DeviceView>().Single();
+            World.Until(() => view.statusHandler.Status == StatusHandler.Strings.Searching.Value && verio.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+
+            foreach (var meter in World.Loaded)
+                meter.InRange = true;
+            World.Until(() => view.LVViewData.Count == 2 && verio.LVViewData.Count == 2, 40);
+            Assert.Equal("IH1490A042", view.LVViewData[0].SerialNumber);
+        }
+
+        [Fact]
         public void IndieHealth51_1490ReadingsReachTheListAndTheStore()
         {
             var view = Capturing<BLEDevices.IndieHealth51_1490.DeviceView>("IndieHealth51_1490", World.Meter("51-1490-BT 0042"));

@@ -142,7 +142,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
 
         public override async Task ConnectBLE(BluetoothDevice bleDevice)
         {
-            ConnectBLE(new List<BluetoothDevice> { bleDevice });
+            await ConnectBLE(new List<BluetoothDevice> { bleDevice });
         }
         public override async Task ConnectBLE(List<BluetoothDevice> bleDevices)
         {
@@ -201,8 +201,11 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                 }
                 if (bleDevices.Count > 0)
                 {
-                    // The retry is not awaited, and it repeats for as long as some device is still
-                    // not connected.
+                    // The retry waits for the attempts still running and then 3 seconds, as the
+                    // monitor loop does. It is not awaited, and it repeats for as long as some
+                    // device is still not connected.
+                    try { await Task.WhenAll(connectBLETasks); } catch (Exception) { }
+                    await Task.Delay(3000);
                     ConnectBLE(bleDevices); //Redo if some failed
                 }
             }

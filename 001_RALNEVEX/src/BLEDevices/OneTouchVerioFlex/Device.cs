@@ -100,7 +100,7 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                 }
             }
         }
-        public override async Task ConnectBLE(BluetoothDevice bleDevice) => ConnectBLE(new List<BluetoothDevice> { bleDevice });
+        public override async Task ConnectBLE(BluetoothDevice bleDevice) => await ConnectBLE(new List<BluetoothDevice> { bleDevice });
         /// <summary>
         /// Starts connecting only the devices that have no entry yet, and resumes once any one of
         /// those connections completes.
@@ -141,6 +141,9 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                 }
                 if (bleDevices.Count > 0)
                 {
+                    // The attempts still running finish first, and the retry comes 3 s later.
+                    try { await Task.WhenAll(connectionTasks); } catch (Exception) { }
+                    await Task.Delay(3000);
                     ConnectBLE(bleDevices);
                 }
             }
