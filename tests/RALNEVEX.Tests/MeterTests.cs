@@ -37,6 +37,9 @@ namespace RALNEVEX.Tests
             World.Until(() => output.ToString().Contains("route=api/readings/ForaPremiumV10"));
             Assert.Equal(2, view.LVViewData.Count);
             Assert.Equal(2, Dal.ForaPremiumV10Store.GetAllPendingUploads().Count);
+            // The download's gate lets the next connection in without a fault.
+            World.Until(() => view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+            Assert.DoesNotContain(World.Lost(), e => e is System.Threading.SemaphoreFullException);
 
             var state = World.Server(out WebApplication server);
             using (server)
@@ -76,6 +79,8 @@ namespace RALNEVEX.Tests
             Assert.Equal(new[] { "105 05-17-2024 09:00", "140 05-17-2024 19:45" }, view.LVViewData.Select(x => x.Glucose + " " + x.CaptureDateTime));
             Assert.All(view.LVViewData, x => Assert.Equal("ROP1234567", x.SerialNumber));
             Assert.Equal(17, Dal.ReliOnPremierBLUStore.GetAllPendingUploads()[0].RawData.Length);
+            World.Until(() => view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+            Assert.DoesNotContain(World.Lost(), e => e is System.Threading.SemaphoreFullException);
         }
 
         [Fact]
@@ -87,6 +92,8 @@ namespace RALNEVEX.Tests
             Assert.Equal(new[] { "95 05-16-2024 07:45", "376 05-16-2024 18:00" }, view.LVViewData.Select(x => x.Glucose + " " + x.CaptureDateTime));
             Assert.All(view.LVViewData, x => Assert.Equal("TMA7731402", x.SerialNumber));
             Assert.Equal(2, Dal.TrueMetrixAirStore.GetAllPendingUploads().Count);
+            World.Until(() => view.statusHandler.Status == StatusHandler.Strings.Searching.Value);
+            Assert.DoesNotContain(World.Lost(), e => e is System.Threading.SemaphoreFullException);
         }
 
         [Fact]

@@ -35,6 +35,18 @@ namespace RALNEVEX.Tests
         /// <summary>The simulated meters of the current test.</summary>
         public static IReadOnlyList<BluetoothDevice> Loaded => loaded;
 
+        static readonly List<Exception> lost = new List<Exception>();
+
+        static World() => System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (s, e) => { lock (lost) lost.AddRange(e.Exception.InnerExceptions); };
+
+        /// <summary>The exceptions of background tasks that nothing observed since the test began (the app's fire-and-forget tasks).</summary>
+        public static List<Exception> Lost()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            lock (lost) return lost.ToList();
+        }
+
         public static string Fresh(params JObject[] meters)
         {
             // The last test's views stop uploading, its devices stop listening and its meters let go.
@@ -44,6 +56,7 @@ namespace RALNEVEX.Tests
             RALNEVEX._listener?.Reset();
             foreach (BluetoothDevice meter in loaded)
                 meter.Gatt.Disconnect();
+            lock (lost) lost.Clear();
             VerioHelper.last_request_record = 0;
             VerioHelper.last_received_record = 0;
             VerioHelper.highest_record_number = -1;

@@ -113,46 +113,38 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         /// </summary>
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
-
-            try
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+            if (semaphoreMain.CurrentCount != 0)
             {
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-                if (semaphoreMain.CurrentCount != 0)
+                try
                 {
-                    try
-                    {
-                        await semaphoreMain.WaitAsync();
-                        semaphoreRejectTasksUntilComplete.Release();
-                        // Reset for each new run, because a previous disconnect may have left this
-                        // false. While it is false, every pending SafeWait reports that the
-                        // exchange should stop.
-                        continueAfterSafeWait = true;
-                        using (semaphoreCancellationTokenSource = new CancellationTokenSource())
-                        {
-                            var taskCompletionSource = new TaskCompletionSource<object>();
-                            // Cancelling on "Disconnected" completes the WhenAny below and tells
-                            // later SafeWait callers to abandon the loop.
-                            semaphoreCancellationTokenSource.Token.Register(() =>
-                            {
-                                taskCompletionSource.TrySetCanceled();
-                                continueAfterSafeWait = false;
-                            });
-                            var result = await (Task.WhenAny(
-                            aTask(), taskCompletionSource.Task));
-                        }
-
-                    }
-                    finally
-                    {
-                        semaphoreMain.Release();
-                    }
-                }
-                else
-                {
+                    await semaphoreMain.WaitAsync();
                     semaphoreRejectTasksUntilComplete.Release();
+                    // Reset for each new run, because a previous disconnect may have left this
+                    // false. While it is false, every pending SafeWait reports that the
+                    // exchange should stop.
+                    continueAfterSafeWait = true;
+                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    {
+                        var taskCompletionSource = new TaskCompletionSource<object>();
+                        // Cancelling on "Disconnected" completes the WhenAny below and tells
+                        // later SafeWait callers to abandon the loop.
+                        semaphoreCancellationTokenSource.Token.Register(() =>
+                        {
+                            taskCompletionSource.TrySetCanceled();
+                            continueAfterSafeWait = false;
+                        });
+                        var result = await (Task.WhenAny(
+                        aTask(), taskCompletionSource.Task));
+                    }
+
+                }
+                finally
+                {
+                    semaphoreMain.Release();
                 }
             }
-            finally
+            else
             {
                 semaphoreRejectTasksUntilComplete.Release();
             }

@@ -186,43 +186,36 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
         /// </summary>
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+            if (semaphoreMain.CurrentCount == 0)
+            {
+                semaphoreRejectTasksUntilComplete.Release();
+                return;
+            }
+
             try
             {
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-                if (semaphoreMain.CurrentCount == 0)
+                await semaphoreMain.WaitAsync();
+                semaphoreRejectTasksUntilComplete.Release();
+
+                continueAfterSafeWait = true;
+
+                using (semaphoreCancellationTokenSource = new CancellationTokenSource())
                 {
-                    semaphoreRejectTasksUntilComplete.Release();
-                    return;
-                }
-
-                try
-                {
-                    await semaphoreMain.WaitAsync();
-                    semaphoreRejectTasksUntilComplete.Release();
-
-                    continueAfterSafeWait = true;
-
-                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    var completionSource = new TaskCompletionSource<object>();
+                    semaphoreCancellationTokenSource.Token.Register(() =>
                     {
-                        var completionSource = new TaskCompletionSource<object>();
-                        semaphoreCancellationTokenSource.Token.Register(() =>
-                        {
-                            completionSource.TrySetCanceled();
-                            continueAfterSafeWait = false;
-                        });
-                        // WhenAny lets a cancelled token end the wait without aborting aTask
-                        // itself, which may still be running.
-                        await Task.WhenAny(aTask(), completionSource.Task);
-                    }
-                }
-                finally
-                {
-                    semaphoreMain.Release();
+                        completionSource.TrySetCanceled();
+                        continueAfterSafeWait = false;
+                    });
+                    // WhenAny lets a cancelled token end the wait without aborting aTask
+                    // itself, which may still be running.
+                    await Task.WhenAny(aTask(), completionSource.Task);
                 }
             }
             finally
             {
-                semaphoreRejectTasksUntilComplete.Release();
+                semaphoreMain.Release();
             }
         }
 

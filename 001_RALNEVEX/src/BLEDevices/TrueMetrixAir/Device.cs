@@ -108,59 +108,51 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         /// </summary>
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
-            try
+            //forcefully get through this gate
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+            //if under the above, reject any tasks until the below is completed
+            if (semaphoreMain.CurrentCount != 0)
             {
-                //forcefully get through this gate
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-
-                //if under the above, reject any tasks until the below is completed
-                if (semaphoreMain.CurrentCount != 0)
+                try
                 {
-                    try
-                    {
-                        //wait until tasks below are complete
-                        await semaphoreMain.WaitAsync();
+                    //wait until tasks below are complete
+                    await semaphoreMain.WaitAsync();
 
-                        //open the gate again for another task to come in from above
-                        semaphoreRejectTasksUntilComplete.Release();
-
-                        //set allow to continue
-                        continueAfterSafeWait = true;
-
-                        // Cancelling this source (on disconnect) ends the WhenAny wait early and
-                        // sets continueAfterSafeWait to false, so semaphoreMain is freed even if
-                        // aTask never finishes.
-                        using (var cts = new CancellationTokenSource())
-                        {
-                            semaphoreCancellationTokenSource = cts;
-                            var tcs = new TaskCompletionSource<object>();
-                            var registration = semaphoreCancellationTokenSource.Token.Register(() =>
-                            {
-                                tcs.TrySetCanceled();
-                                continueAfterSafeWait = false;
-                            });
-
-                            //tasks below
-                            await Task.WhenAny(aTask(), tcs.Task);
-                        }
-                    }
-                    finally
-                    {
-                        //release so that another conflicting task can be done
-                        semaphoreMain.Release();
-                    }
-                }
-                else
-                {
                     //open the gate again for another task to come in from above
                     semaphoreRejectTasksUntilComplete.Release();
-                    return;
+
+                    //set allow to continue
+                    continueAfterSafeWait = true;
+
+                    // Cancelling this source (on disconnect) ends the WhenAny wait early and
+                    // sets continueAfterSafeWait to false, so semaphoreMain is freed even if
+                    // aTask never finishes.
+                    using (var cts = new CancellationTokenSource())
+                    {
+                        semaphoreCancellationTokenSource = cts;
+                        var tcs = new TaskCompletionSource<object>();
+                        var registration = semaphoreCancellationTokenSource.Token.Register(() =>
+                        {
+                            tcs.TrySetCanceled();
+                            continueAfterSafeWait = false;
+                        });
+
+                        //tasks below
+                        await Task.WhenAny(aTask(), tcs.Task);
+                    }
+                }
+                finally
+                {
+                    //release so that another conflicting task can be done
+                    semaphoreMain.Release();
                 }
             }
-            finally
+            else
             {
                 //open the gate again for another task to come in from above
                 semaphoreRejectTasksUntilComplete.Release();
+                return;
             }
         }
         #endregion
