@@ -51,6 +51,30 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
+        public void AForaHolding258RecordsGivesThemAll()
+        {
+            // Each message ends with the low byte of the sum of the others; a record's number goes low byte first.
+            static string Message(params int[] bytes) => string.Join(" ", bytes.Append(bytes.Sum() & 0xFF).Select(b => (b & 0xFF).ToString("X2")));
+            var meter = World.Meter("FORA PREMIUM V10");
+            meter["NotifyDelayMs"] = 1;
+            var script = (Newtonsoft.Json.Linq.JObject)meter.SelectToken("Services[0].Characteristics[0].OnWrite");
+            string uuid = "00001524-1212-efde-1523-785feabcd123";
+            Newtonsoft.Json.Linq.JArray Reply(params int[] bytes) => Newtonsoft.Json.Linq.JArray.FromObject(new[] { new { Characteristic = uuid, Value = Message(bytes) } });
+            script[Message(0x51, 0x2B, 0, 0, 0, 0, 0xA3)] = Reply(0x51, 0x2B, 258 & 0xFF, 258 >> 8, 0, 0, 0xA5);
+            for (int i = 0; i < 258; i++)
+            {
+                script[Message(0x51, 0x26, i & 0xFF, i >> 8, 0, 0, 0xA3)] = Reply(0x51, 0x26, 100 + i % 50, 0, 0, 0, 0xA5);
+                // 2024-05-17, at i / 60 hours and i % 60 minutes.
+                script[Message(0x51, 0x25, i & 0xFF, i >> 8, 0, 0, 0xA3)] = Reply(0x51, 0x25, 0xB1, 0x30, i % 60, i / 60, 0xA5);
+            }
+            var view = Capturing<BLEDevices.ForaPremiumV10.DeviceView>("ForaPremiumV10", meter);
+            World.Until(() => view.LVViewData.Count == 258, 40);
+
+            Assert.Equal("107 mg/dl 05-17-2024 04:17", view.LVViewData[257].dGlucose + " " + view.LVViewData[257].CaptureDateTime);
+            Assert.Equal(258, Dal.ForaPremiumV10Store.GetAllPendingUploads().Count);
+        }
+
+        [Fact]
         public void PairDevicesPairsARowsMeterAndRefusesTheWrongMeterPicked()
         {
             World.Fresh(World.Meter("FORA PREMIUM V10"), World.Meter("51-1490-BT 0042"));

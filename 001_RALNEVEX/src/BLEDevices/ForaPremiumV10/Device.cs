@@ -280,12 +280,12 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                 {
 
 
-                    // The last byte grows with the record index. For i = 0, command 38 sends 26
-                    // and command 37 sends 25. For i = 3, they send 29 and 28. Convert.ToByte
-                    // throws once the value passes 255.
-                    int checksum = 26 + i;
+                    // The record index goes low byte first in bytes 2 and 3, and the last byte is
+                    // the low byte of the sum of the others. For i = 0, command 38 sends 26 and
+                    // command 37 sends 25. For i = 3, they send 29 and 28; for i = 256, 27 and 26.
+                    int checksum = 26 + (i & 0xFF) + (i >> 8);
                     int index = (i);
-                    command = new byte[] { 81, 38, Convert.ToByte(index), 0x00, 0x00, 0x00, 163, Convert.ToByte(checksum) };
+                    command = new byte[] { 81, 38, (byte)index, (byte)(index >> 8), 0x00, 0x00, 163, (byte)checksum };
 
 
                     await valueChangedHandler1524.WriteValueWithResponseAsync(command);
@@ -293,7 +293,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                     // must stay in this order.
                     if (await SafeWait())
                     {
-                        command = new byte[] { 81, 37, Convert.ToByte(index), 0x00, 0x00, 0x00, 163, Convert.ToByte(checksum - 1) };
+                        command = new byte[] { 81, 37, (byte)index, (byte)(index >> 8), 0x00, 0x00, 163, (byte)(checksum - 1) };
 
                         await valueChangedHandler1524.WriteValueWithResponseAsync(command);
                         await SafeWait();
