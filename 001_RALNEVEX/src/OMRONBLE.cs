@@ -98,9 +98,17 @@ namespace RALNEVEX
                 int hour = Int32.Parse(e.Value[11].ToString());
                 int minute = Int32.Parse(e.Value[12].ToString());
                 int second = Int32.Parse(e.Value[13].ToString());
-                // A month of 0 or a day that does not exist makes this constructor throw, and the
-                // handler is async void, so the reading is lost and nothing is recorded.
-                DateTime timestamp = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Local);
+                // A month of 0 or a day that does not exist makes this constructor throw; such a
+                // reading is dropped, as the handler is async void and must not throw.
+                DateTime timestamp;
+                try
+                {
+                    timestamp = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Local);
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    return;
+                }
                 newRecord.Systolic = systolic;
                 newRecord.Diastolic = diastolic;
                 newRecord.MeanArterialPressure = meanArterialPressure;

@@ -63,6 +63,11 @@ namespace RALNEVEX.Tests
             var omron = World.Meter("BLEsmart_00000116");
             var oneTouch = World.Meter("OneTouch 3A4B");
             omron["Paired"] = oneTouch["Paired"] = true;
+            // A reading dated month 0 is dropped; the others still arrive.
+            var dated = omron.SelectToken("Services[3].Characteristics[0].OnSubscribe[1]");
+            var impossible = dated.DeepClone();
+            impossible["Value"] = "1E 87 00 58 00 68 00 E8 07 00 11 14 05 00 48 00 01 00 00";
+            dated.AddBeforeSelf(impossible);
             World.Fresh(omron, oneTouch);
             var state = World.Server(out WebApplication server);
             // The page uploads to the address it names; here that points at the server stand-in.
