@@ -110,7 +110,8 @@ namespace RALNEVEX
         /// </summary>
         async Task UploadProcess()
         {
-            LoadStores();
+            // The lists are bound to the page, so they are filled and emptied on the UI thread.
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(LoadStores);
 
             while (true)
             {
@@ -136,7 +137,7 @@ namespace RALNEVEX
                         {
                             capturedItem.IsUploaded = true;
                             RALNEVEX.Dal.OneTouchStore.SaveChanges(capturedItem);
-                            RemoveCapturedOneTouchValue(capturedItem);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedOneTouchValue(capturedItem));
                         }
                     }
 
@@ -160,7 +161,7 @@ namespace RALNEVEX
                         {
                             capturedItem.IsUploaded = true;
                             RALNEVEX.Dal.OmronStore.SaveChanges(capturedItem);
-                            RemoveCapturedOMRONValue(capturedItem);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedOMRONValue(capturedItem));
                         }
                     }
                 }

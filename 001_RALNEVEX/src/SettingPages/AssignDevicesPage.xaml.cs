@@ -268,7 +268,7 @@ namespace RALNEVEX.SettingPages
 
                                 viewData = await FillViewDataItems(viewData, deviceResponse);
 
-                                AddViewData(viewData);
+                                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => AddViewData(viewData));
                                 ShowActivityIndicator = false;
                             }
                         }

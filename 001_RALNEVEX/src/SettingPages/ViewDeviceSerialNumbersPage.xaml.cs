@@ -202,7 +202,7 @@ namespace RALNEVEX.SettingPages
                                 };
                                 //Register new device. 
                                 await CRACMethods.DeviceRequest(new RestAPI.CRACRequest.DeviceRequest { SerialNumber = viewData.SerialNumber }, Security.CurrentUser);
-                                AddViewData(viewData);
+                                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => AddViewData(viewData));
                                 ShowActivityIndicator = false;
                             }
                         }

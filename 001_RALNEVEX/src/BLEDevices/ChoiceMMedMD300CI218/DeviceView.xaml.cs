@@ -155,8 +155,8 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
         }
 
         public void AddCapturedViewData(ViewData x, bool isInitialLoad) {
-            // The upload loop also changes LVViewData from its worker thread, so changes to the
-            // list take this lock.
+            // Readings arrive from the meter while the upload loop's removals run on the UI
+            // thread, so changes to the list take this lock.
             lock (LVViewDataLock) {
                 /// Remove duplicates
                 if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime)) {
@@ -220,7 +220,7 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218 {
                             // the next pass does not send it again.
                             item.IsUploaded = true;
                             Dal.ChoiceMMedMD300CI218Store.SaveChanges(item);
-                            RemoveCapturedValue(item);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(item));
                         }
                     }
                 }

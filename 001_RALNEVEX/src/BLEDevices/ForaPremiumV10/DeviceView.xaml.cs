@@ -62,8 +62,8 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             }
         }
         /// <summary>
-        /// Guards LVViewData for both adding and removing, because the upload loop runs on a
-        /// thread-pool thread through Task.Run.
+        /// Guards LVViewData for both adding and removing: readings arrive from the meter, while
+        /// the upload loop, a thread-pool thread, hands its removals to the UI thread.
         /// </summary>
         private object LVViewDataLock = new();
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
@@ -267,7 +267,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                         {
                             p.IsUploaded = true;
                             Dal.ForaPremiumV10Store.SaveChanges(p);
-                            RemoveCapturedValue(p);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(p));
                         }
                     }
                 } catch (Exception ex)

@@ -119,8 +119,8 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_102
         }
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-            // The upload loop runs on a pool thread and removes rows, so adds and removes share
-            // this lock.
+            // The upload loop runs on a pool thread and has rows removed on the UI thread, so adds
+            // and removes share this lock.
             lock (LVViewDataLock)
             {
                 // A reading is new only if no row has the same CaptureDateTime text. A second
@@ -285,7 +285,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_102
                             Dal.IndieHealth51_102Store.SaveChanges(pendingUpload);
 
                             //remove from the page
-                            RemoveCapturedValue(pendingUpload);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(pendingUpload));
                         }
                     }
                 }

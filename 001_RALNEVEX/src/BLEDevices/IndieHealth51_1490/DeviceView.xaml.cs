@@ -66,9 +66,8 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
 
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-            // Shared with RemoveCapturedValue, which runs from the upload loop on a background
-            // thread. This keeps the check-then-add and find-then-remove steps from interleaving
-            // on the list.
+            // Shared with RemoveCapturedValue, which the upload loop hands to the UI thread. This
+            // keeps the check-then-add and find-then-remove steps from interleaving on the list.
             lock (LVViewDataLock)
             {
                 // A reading counts as a duplicate when its capture date/time string matches one
@@ -280,7 +279,7 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                             // next poll does not send it again.
                             xyz.IsUploaded = true;
                             Dal.IndieHealth51_1490Store.SaveChanges(xyz);
-                            RemoveCapturedValue(xyz);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(xyz));
                         }
                     }
                 }

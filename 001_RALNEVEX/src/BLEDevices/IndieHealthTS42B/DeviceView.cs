@@ -306,7 +306,7 @@ namespace RALNEVEX.BLEDevices.IndieHealthTS42B
                             Dal.IndieHealthTS42BStore.SaveChanges(item);
                             // Once uploaded, a reading leaves the list, so the list shows only
                             // readings not yet sent.
-                            RemoveCapturedValue(item);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(item));
                         }
                     }
                 }

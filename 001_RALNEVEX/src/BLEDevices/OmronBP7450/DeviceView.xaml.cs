@@ -321,7 +321,7 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
 						{
 							pendingRecord.IsUploaded = true;
 							RALNEVEX.Dal.OmronStore.SaveChanges(pendingRecord);
-							RemoveCapturedValue(pendingRecord);
+							Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(pendingRecord));
 						}
 					}
 				}

@@ -105,7 +105,7 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
 
         public void AddCapturedViewData(VerioHelper.GlucoseReadingRx x, bool isInitialLoad)
         {
-            // This lock is shared with RemoveCapturedValue, which runs on the upload loop's
+            // This lock is shared with RemoveCapturedValue, which the upload loop hands to the UI
             // thread.
             lock (LVViewDataLock)
             {
@@ -253,7 +253,7 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                             Dal.OneTouchStore.SaveChanges(x);
                             // The reading is marked uploaded and saved before it leaves the list,
                             // so the next query no longer returns it.
-                            RemoveCapturedValue(x);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(x));
                         }
                     }
                 } catch (Exception e)

@@ -54,7 +54,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
         }
 
         /// <summary>
-        /// Guards LVViewData, because the upload loop runs on a pool thread and removes items while
+        /// Guards LVViewData, because the upload loop has items removed on the UI thread while
         /// captured readings are added.
         /// </summary>
         private object LVViewDataLock = new object();
@@ -279,7 +279,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
                             // list.
                             item.IsUploaded = true;
                             Dal.ReliOnPremierBLUStore.SaveChanges(item);
-                            RemoveCapturedValue(item);
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => RemoveCapturedValue(item));
                         }
                     }
                 }

@@ -120,8 +120,8 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         /// </summary>
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-            // Shares LVViewDataLock with RemoveCapturedValue, which runs from the upload loop on
-            // another thread.
+            // Shares LVViewDataLock with RemoveCapturedValue, which the upload loop hands to the UI
+            // thread.
             lock (LVViewDataLock)
             {
                 if (!LVViewData.Any(y=>y.CaptureDateTime == x.CaptureDateTime))
@@ -251,7 +251,7 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
                             // sent again later.
                             o.IsUploaded = true;
                             RALNEVEX.Dal.TrueMetrixAirStore.SaveChanges(o);
-                            RemoveCapturedValue(o);
+                            BeginInvokeOnMainThread(() => RemoveCapturedValue(o));
 
                         }                    
                     }
