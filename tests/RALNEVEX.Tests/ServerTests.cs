@@ -31,6 +31,18 @@ namespace RALNEVEX.Tests
             return phone;
         }
 
+        /// <summary>The app with the server stand-in at its saved address, on the View Device Serial Number page; output is what the server prints.</summary>
+        static Phone.PhoneHost AtSerialNumbers(out WebApplication server, out System.IO.StringWriter output, params JObject[] meters)
+        {
+            World.Fresh(meters);
+            output = World.Output();
+            World.Server(out server);
+            var phone = World.Start();
+            World.Tap(phone, "(tap area");
+            World.Tap(phone, "View Device Serial Number");
+            return phone;
+        }
+
         static void LogIn(Phone.PhoneHost phone, string user, string password)
         {
             World.Type(phone, "(User name)", user);
@@ -118,20 +130,35 @@ namespace RALNEVEX.Tests
         [Fact]
         public void SerialNumbersOfPairedMetersAreListedAndRegisteredWithTheServer()
         {
-            World.Fresh(Bonded("FORA PREMIUM V10"), Bonded("ReliOn 0C21"));
-            var output = World.Output();
-            World.Server(out WebApplication server);
+            AtSerialNumbers(out WebApplication server, out var output, Bonded("FORA PREMIUM V10"), Bonded("ReliOn 0C21"));
             using (server)
             {
-                var phone = World.Start();
-                World.Tap(phone, "(tap area");
-                World.Tap(phone, "View Device Serial Number");
                 World.Until(() => Current is ViewDeviceSerialNumbersPage serials && serials.LVViewData.Count == 2, 30);
 
                 Assert.Equal(new[] { "FORA PREMIUM V10 1234567890ABCDEF", "ReliOn 0C21 ROP1234567" },
                     ((ViewDeviceSerialNumbersPage)Current).LVViewData.Select(r => r.Name + " " + r.SerialNumber).OrderBy(x => x));
                 Assert.Contains("device registered 1234567890ABCDEF", output.ToString());
                 Assert.Contains("device registered ROP1234567", output.ToString());
+            }
+        }
+
+        [Fact]
+        public void LeavingTheSerialNumberPageEndsItsSearch()
+        {
+            // The Fora's serial comes in two replies, 3 s each.
+            var slow = Bonded("FORA PREMIUM V10");
+            slow["NotifyDelayMs"] = 3000;
+            slow["DisconnectAfterMs"] = 0;
+            var phone = AtSerialNumbers(out WebApplication server, out var output, slow, Bonded("ReliOn 0C21"));
+            using (server)
+            {
+                World.Until(() => Current is ViewDeviceSerialNumbersPage serials && serials.LVViewData.Count == 1, 30);
+                phone.Run("back");
+
+                var fora = Devices.listOfDevices.OfType<BLEDevices.ForaPremiumV10.DeviceView>().Single();
+                World.Until(() => fora.GetSerialNumber() != null);
+                System.Threading.Thread.Sleep(1500);
+                Assert.DoesNotContain("device registered 1234567890ABCDEF", output.ToString());
             }
         }
     }

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -60,6 +61,8 @@ namespace RALNEVEX.SettingPages
         }
 
         private List<PairInfo> pairInfos;
+        /// <summary>Ends this appearance's polling loop when the page is left.</summary>
+        private CancellationTokenSource searching;
         
         public async Task ChangeStatus(string status, bool shouldBlink)
         {
@@ -97,8 +100,10 @@ namespace RALNEVEX.SettingPages
             DeterminGridColumns();
             Title = "Assign Devices to " + RALNEVEX.Security.CurrentPatientInfoDisplay;
             // The polling loop is not awaited, so the page appears without waiting for serial
-            // numbers.
-            Task.Run(() => StartListeningForSerialNumbers());
+            // numbers. It runs until the page disappears.
+            searching = new CancellationTokenSource();
+            CancellationToken token = searching.Token;
+            Task.Run(() => StartListeningForSerialNumbers(token));
             base.OnAppearing();
         }
         private async Task DeterminGridColumns()
@@ -116,6 +121,7 @@ namespace RALNEVEX.SettingPages
         }
         protected override void OnDisappearing()
         {
+            searching?.Cancel();
             base.OnDisappearing();
         }
         #region ListData
@@ -187,7 +193,7 @@ namespace RALNEVEX.SettingPages
             public bool startedListening { get; set; }
         }
 
-        public async Task StartListeningForSerialNumbers()
+        public async Task StartListeningForSerialNumbers(CancellationToken token)
         {
             // (Re)initialize status
             ChangeStatus(StatusHandler.Strings.Initializing, false);
@@ -230,8 +236,9 @@ namespace RALNEVEX.SettingPages
                 ChangeStatus(StatusHandler.Strings.Searching, true);
 
 
-                // Polls every 700 ms and exits only once every entry has reported a serial number.
-                while (pairInfos.Any(x => string.IsNullOrEmpty(x.serialNumber)))
+                // Polls every 700 ms and exits once every entry has reported a serial number or the
+                // page is left.
+                while (!token.IsCancellationRequested && pairInfos.Any(x => string.IsNullOrEmpty(x.serialNumber)))
                 {
                     foreach (PairInfo pairInfo in pairInfos)
                     {
@@ -276,6 +283,8 @@ namespace RALNEVEX.SettingPages
 
                     await Task.Delay(700);
                 }
+                if (token.IsCancellationRequested)
+                    return;
                 ChangeStatus("All serial numbers captured", false);
             }
             else

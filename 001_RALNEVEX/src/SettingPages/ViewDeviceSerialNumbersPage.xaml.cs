@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using RALNEVEX.BLEDevices;
 using RALNEVEX.DataModels.Models;
@@ -92,15 +93,24 @@ namespace RALNEVEX.SettingPages
                 OnPropertyChanged(nameof(statusHandler));
             }
         }
+        /// <summary>Ends this appearance's search when the page is left.</summary>
+        private CancellationTokenSource searching;
         protected override async void OnAppearing()
         {
             // XAML bindings resolve against the page's own properties.
             BindingContext = this;
 
             // The search runs on a worker task and is not awaited, so every appearance of the page
-            // starts a new search.
-            Task.Run(() => StartListeningForSerialNumbers());
+            // starts a new search, which runs until the page disappears.
+            searching = new CancellationTokenSource();
+            CancellationToken token = searching.Token;
+            Task.Run(() => StartListeningForSerialNumbers(token));
             base.OnAppearing();
+        }
+        protected override void OnDisappearing()
+        {
+            searching?.Cancel();
+            base.OnDisappearing();
         }
         ObservableCollection<ViewData> _LVViewData { get; set; }
         public ObservableCollection<ViewData> LVViewData
@@ -134,7 +144,7 @@ namespace RALNEVEX.SettingPages
                 OnPropertyChanged(nameof(LVViewData));
             }
         }
-        public async Task StartListeningForSerialNumbers()
+        public async Task StartListeningForSerialNumbers(CancellationToken token)
         {
             ChangeStatus(StatusHandler.Strings.Initializing, false);
             var devices = new List<IBLEDevice>();
@@ -172,9 +182,9 @@ namespace RALNEVEX.SettingPages
             if (pairInfos.Count > 0)
             {
                 ChangeStatus(StatusHandler.Strings.Searching, true);
-                // The loop exits only once every entry holds a non-empty serial number, and it
-                // polls all entries every 700 ms until then.
-                while (pairInfos.Any(x => string.IsNullOrEmpty(x.serialNumber)))
+                // The loop exits once every entry holds a non-empty serial number or the page is
+                // left, and it polls all entries every 700 ms until then.
+                while (!token.IsCancellationRequested && pairInfos.Any(x => string.IsNullOrEmpty(x.serialNumber)))
                 {
                     foreach (var pi in pairInfos)
                     {
@@ -209,6 +219,8 @@ namespace RALNEVEX.SettingPages
                     }
                     await Task.Delay(700);
                 }
+                if (token.IsCancellationRequested)
+                    return;
                 ChangeStatus("All serial numbers captured", false);
             }
             else
