@@ -44,6 +44,8 @@ namespace RALNEVEX
                 if (toRemove != null)
                     stackLayout.Children.Remove(toRemove);
 
+                // Each appearance lists the devices afresh, so a view is counted once.
+                listOfViews.Clear();
                 foreach (ContentView v in Devices.listOfDevices)
                 {
                     // Every device is put into connecting mode before its visibility is checked.

@@ -123,33 +123,39 @@ namespace RALNEVEX
         }
         private async Task ConnectBLE(BluetoothDevice device)
         {
-            // This flag stops a second connect from starting while one is running; it is only
-            // reset when the whole sequence returns without throwing.
+            // This flag stops a second connect from starting while one is running; it is reset
+            // when the sequence ends, even by a throw, so a later reconnect can run.
             if (!isConnecting)
             {
                 isConnecting = true;
-                if (device != null)
+                try
                 {
-                    // Removing the handler before adding it keeps one subscription even after
-                    // repeated connects to the same device.
-                    device.GattServerDisconnected -= Omron_GattServerDisconnected;
-                    device.GattServerDisconnected += Omron_GattServerDisconnected;
-                    // This loop has no limit and no delay, so it retries for as long as the device
-                    // refuses the connection.
-                    while (!device.Gatt.IsConnected)
+                    if (device != null)
                     {
-                        await device.Gatt.ConnectAsync();
+                        // Removing the handler before adding it keeps one subscription even
+                        // after repeated connects to the same device.
+                        device.GattServerDisconnected -= Omron_GattServerDisconnected;
+                        device.GattServerDisconnected += Omron_GattServerDisconnected;
+                        // This loop has no limit and no delay, so it retries for as long as the
+                        // device refuses the connection.
+                        while (!device.Gatt.IsConnected)
+                        {
+                            await device.Gatt.ConnectAsync();
+                        }
+                        // The serial is read before the measurement subscription so that every
+                        // record built from a notification already has it.
+                        await AssociateSerialNumber(device);
+                        await WriteFirst(device);
+                        await WriteSecond(device);
+                        // The measurement subscription comes last, after the clock is set, so
+                        // readings arrive with timestamps from the corrected clock.
+                        await WriteThird(device);
                     }
-                    // The serial is read before the measurement subscription so that every record
-                    // built from a notification already has it.
-                    await AssociateSerialNumber(device);
-                    await WriteFirst(device);
-                    await WriteSecond(device);
-                    // The measurement subscription comes last, after the clock is set, so readings
-                    // arrive with timestamps from the corrected clock.
-                    await WriteThird(device);
                 }
-                isConnecting = false;
+                finally
+                {
+                    isConnecting = false;
+                }
             }
         }
         private async Task AssociateSerialNumber(BluetoothDevice bleDevice)

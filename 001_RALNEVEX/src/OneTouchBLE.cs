@@ -122,7 +122,7 @@ namespace RALNEVEX
             StartOneTouch();
 
         }
-        public async Task AddToQueue(Action action, string description, bool waitForACK, bool waitForData)
+        public async Task AddToQueue(Func<Task> action, string description, bool waitForACK, bool waitForData)
         {
             QueueActionItem queueActionItem = new QueueActionItem();
             queueActionItem.action = action;
@@ -161,10 +161,9 @@ namespace RALNEVEX
                     }
                     if(queueItem != null)
                     {
-                        // Wrapping an async lambda in an Action makes this task finish at the
-                        // first await, so write failures are not observed here.
-                        Task task = new Task(queueItem.action);
-                        task.Start();
+                        // The task runs the write to its end, so a failed write faults only this
+                        // task, which is not observed here.
+                        Task task = Task.Run(queueItem.action);
                     }
                 }
                 await Task.Delay(500);
@@ -181,7 +180,7 @@ namespace RALNEVEX
 
         public class QueueActionItem
         {
-            public Action action { get; set; }
+            public Func<Task> action { get; set; }
             public string description { get; set; }
             public bool waitForACK { get; set; }
             public bool waitForData { get; set; }

@@ -137,7 +137,7 @@ namespace RALNEVEX
                     for (; last_request_record < number_of_records; last_request_record++)
                     {
                         byte[] request = getRecordCMD(last_request_record);
-                        owner.AddToQueue((Action)(async () =>
+                        owner.AddToQueue((Func<Task>)(async () =>
                         {
                             GattCharacteristic w = owner.commandWriter;
                             await w.WriteValueWithResponseAsync(request);

@@ -94,13 +94,14 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         static bool continueAfterSafeWait = true;
         /// <summary>
         /// Starts at zero with a maximum of one. Each SafeWait blocks until the notification
-        /// handler releases it once for the matching reply. A second release before a wait exceeds
-        /// the maximum and throws.
+        /// handler releases it once for the matching reply, or until the connection ends, so a
+        /// wait left from a dropped link cannot take a reply meant for the next one. A second
+        /// release before a wait exceeds the maximum and throws.
         /// </summary>
         private static SemaphoreSlim semaphoreSafeWait = new SemaphoreSlim(0, 1);
         private async Task<bool> SafeWait()
         {
-            await semaphoreSafeWait.WaitAsync();
+            await semaphoreSafeWait.WaitAsync(semaphoreCancellationTokenSource.Token);
             return continueAfterSafeWait;
         }
 

@@ -124,9 +124,9 @@ namespace RALNEVEX.BLEDevices.IndieHealth51_1490
                         // the setup from repeating every 3 seconds.
                         if (y.Gatt.IsConnected && !mUI.lastConnectionStatus)
                         {
-                            // DoIt is not awaited. It can still be running when the next 3-second
-                            // poll starts.
-                            DoIt(y);
+                            // DoIt is awaited, so a setup that throws leaves the link counted as
+                            // not connected and is tried again on the next 3-second poll.
+                            await DoIt(y);
                         }
                         mUI.lastConnectionStatus = y.Gatt.IsConnected;
                     }

@@ -88,8 +88,9 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                     {
                         if (y.Gatt.IsConnected && !x.lastConnectionStatus)
                         {
-                            // DoIt is not awaited, so one failed setup does not stop the polling.
-                            DoIt(y);
+                            // DoIt is awaited, so a setup that throws leaves the link counted as
+                            // not connected and is tried again on the next poll.
+                            await DoIt(y);
                         }
                         x.lastConnectionStatus = y.Gatt.IsConnected;
                     }
@@ -205,6 +206,8 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                         // Notifications are enabled before any command is written, so the meter's
                         // replies are not missed.
                         notifyWriter = await serv.GetCharacteristicAsync(new Guid("af9df7a3-e595-11e3-96b4-0002a5d5c51b"));
+                        // Removing the handler first keeps one subscription when a failed setup runs again.
+                        notifyWriter.CharacteristicValueChanged -= CharacteristicValueChanged;
                         notifyWriter.CharacteristicValueChanged += CharacteristicValueChanged;
                         await notifyWriter.StartNotificationsAsync();
                         commandWriter = await serv.GetCharacteristicAsync(new Guid("af9df7a2-e595-11e3-96b4-0002a5d5c51b"));
@@ -380,12 +383,12 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
         public Queue<QueueActionItem> actionQueue = new Queue<QueueActionItem>();
         public class QueueActionItem
         {
-            public Action action { get; set; }
+            public Func<Task> action { get; set; }
             public string description { get; set; }
             public bool waitForACK { get; set; }
             public bool waitForData { get; set; }
         }
-        public async Task AddToQueue(Action action, String description, bool waitForACK, bool waitForData)
+        public async Task AddToQueue(Func<Task> action, String description, bool waitForACK, bool waitForData)
         {
             var queueItem = new QueueActionItem();
             queueItem.action = action;
@@ -422,10 +425,10 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                     }
                     if (actionItem != null)
                     {
-                        // The action runs as a separate task that is not awaited. Order between
-                        // commands comes only from the waiting flags.
-                        Task t = new Task(actionItem.action);
-                        t.Start();
+                        // The action runs as a separate task that is not awaited, so a failed write
+                        // faults only that task. Order between commands comes only from the
+                        // waiting flags.
+                        Task t = Task.Run(actionItem.action);
                     }
                 }
                 await Task.Delay(500);
