@@ -36,7 +36,7 @@ namespace RALNEVEX
 
             // The first paired device whose lower-cased name starts with a supported prefix is
             // used; any others are ignored.
-            BluetoothDevice device = (await Bluetooth.GetPairedDevicesAsync()).Where(x => supportedPrefixes.Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault();
+            BluetoothDevice device = (await Bluetooth.GetPairedDevicesAsync()).Where(x => supportedPrefixes.Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault();
 
             if (device != null)
             {

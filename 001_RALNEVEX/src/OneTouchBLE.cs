@@ -39,7 +39,7 @@ namespace RALNEVEX
             mainPage.ChangeOneTouchStatus(mainPage.StatusFlasherStrings[0]);
 
 
-            BluetoothDevice device = (await Bluetooth.GetPairedDevicesAsync()).Where(x => supportedPrefixes.Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault();
+            BluetoothDevice device = (await Bluetooth.GetPairedDevicesAsync()).Where(x => supportedPrefixes.Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault();
             if (device != null)
             {
                 mainPage.oneTouchPairVisible = false;
@@ -193,8 +193,8 @@ namespace RALNEVEX
             Console.WriteLine("StartPairOther()");
             RequestDeviceOptions options = new RequestDeviceOptions();
             options.AcceptAllDevices = true;
-            // This subscribes on every call and never unsubscribes, so repeated pairing attempts
-            // add more handlers.
+            // Removing the handler first keeps one subscription over repeated pairing attempts.
+            Bluetooth.AdvertisementReceived -= Bluetooth_AdvertisementReceived;
             Bluetooth.AdvertisementReceived += Bluetooth_AdvertisementReceived;
             BluetoothDevice device = await Bluetooth.RequestDeviceAsync(options);
             BluetoothDevice bleDevice = device;
@@ -253,6 +253,7 @@ namespace RALNEVEX
             Console.WriteLine("StartPairOther()");
             RequestDeviceOptions options = new RequestDeviceOptions();
             options.AcceptAllDevices = true;
+            Bluetooth.AdvertisementReceived -= Bluetooth_AdvertisementReceived;
             Bluetooth.AdvertisementReceived += Bluetooth_AdvertisementReceived;
             BluetoothDevice device = await Bluetooth.RequestDeviceAsync(options);
             BluetoothDevice bleDevice = device;

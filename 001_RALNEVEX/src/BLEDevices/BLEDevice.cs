@@ -32,7 +32,7 @@ namespace RALNEVEX.BLEDevices
         /// <summary>Whether the system has paired a meter whose name starts with one of the prefixes.</summary>
         public virtual async Task<bool> IsAnyPaired()
         {
-            return (await Bluetooth.GetPairedDevicesAsync()).Any(d => SupportedPrefixes().Any(p => d.Name.ToLower().StartsWith(p)));
+            return (await Bluetooth.GetPairedDevicesAsync()).Any(d => SupportedPrefixes().Any(p => d.Name?.ToLower().StartsWith(p) == true));
         }
 
         /// <summary>Waits until Bluetooth is on, then hands this device to the listener.</summary>

@@ -131,7 +131,7 @@ namespace RALNEVEX.Services
             List<BLEDevice> takers;
             lock (devices)
             {
-                takers = devices.Where(d => d.SupportedPrefixes().Any(p => meter.Name.ToLower().StartsWith(p)) && handed.Add((d, meter.Id))).ToList();
+                takers = devices.Where(d => d.SupportedPrefixes().Any(p => meter.Name?.ToLower().StartsWith(p) == true) && handed.Add((d, meter.Id))).ToList();
             }
             foreach (BLEDevice d in takers)
                 d.ConnectBLE(meter);

@@ -212,7 +212,7 @@ namespace RALNEVEX.SettingPages
             // Every paired Bluetooth device is crossed with every known device type. A pair is
             // kept when the device's lower-cased name starts with one of that type's supported
             // prefixes. A paired device that matches two types yields two entries.
-            pairInfos = pairedDevices.SelectMany(pd => devices, (pd, d) => new { pd, d }).Where(b => b.d.SupportedPrefixes().Any(sd => b.pd.Name.ToLower().StartsWith(sd))).Select(b => new PairInfo
+            pairInfos = pairedDevices.SelectMany(pd => devices, (pd, d) => new { pd, d }).Where(b => b.d.SupportedPrefixes().Any(sd => b.pd.Name?.ToLower().StartsWith(sd) == true)).Select(b => new PairInfo
             {
                 pairedDevice = b.pd,
                 device = b.d,

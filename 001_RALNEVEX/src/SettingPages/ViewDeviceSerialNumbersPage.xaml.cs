@@ -161,7 +161,7 @@ namespace RALNEVEX.SettingPages
             // several entries.
             pairInfos = (from pd in pairedDevices
                          from d in devices
-                         where d.SupportedPrefixes().Any(sd => pd.Name.ToLower().StartsWith(sd))
+                         where d.SupportedPrefixes().Any(sd => pd.Name?.ToLower().StartsWith(sd) == true)
                          select new PairInfo
                          {
                              pairedDevice = pd,

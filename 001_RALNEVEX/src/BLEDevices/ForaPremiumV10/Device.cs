@@ -164,6 +164,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             {
                 // The handler is attached only when a connect is actually started. DoIt is
                 // triggered from the "Connected" event rather than after ConnectAsync returns.
+                bleDevice.ConnectionChanged -= BleDevice_ConnectionChanged;
                 bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
                 await bleDevice.Gatt.ConnectAsync();
             }
@@ -200,6 +201,12 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                     }
                     finally
                     {
+                        // The next connection looks the characteristic up and subscribes to it anew.
+                        if (valueChangedHandler1524 != null)
+                        {
+                            valueChangedHandler1524.CharacteristicValueChanged -= CharacteristicValueChanged;
+                        }
+                        valueChangedHandler1524 = null;
                         PerformAdditionalDisconnectTasks(connectedArgs.BLEDeviceId);
                     }
                     break;
@@ -243,8 +250,8 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             // started before any write.
             var service = await bleDevice.Gatt.GetPrimaryServiceAsync(new Guid("00001523-1212-efde-1523-785feabcd123"));
 
-            // The handler is subscribed only once. Without this check, each reconnect would add
-            // another subscription and release the semaphore several times per reply.
+            // The handler is subscribed once per connection (a disconnect clears it). Without this
+            // check, another subscription would release the semaphore several times per reply.
             if (valueChangedHandler1524 == null)
             {
                 valueChangedHandler1524 = await service.GetCharacteristicAsync(new Guid("00001524-1212-efde-1523-785feabcd123"));

@@ -356,7 +356,7 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                                 availability = await Bluetooth.GetAvailabilityAsync();
                             }
                             var pair = await Bluetooth.GetPairedDevicesAsync();
-                            paired = pair.Where(x => SupportedPrefixes().Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault();
+                            paired = pair.Where(x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault();
                             await Task.Delay(1000);
                         }
                         // If the paired device is not connected, the flow falls through to the

@@ -81,6 +81,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
             {
                 // The handler is attached before connecting so that the Connected event, which
                 // starts the workflow, is not missed.
+                bleDevice.ConnectionChanged -= BleDevice_ConnectionChanged;
                 bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
                 await bleDevice.Gatt.ConnectAsync();
             }
@@ -117,6 +118,13 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
                     catch (Exception exe) { }
                     finally
                     {
+                        // The next connection looks the characteristics up and subscribes to them
+                        // anew.
+                        foreach (GattCharacteristic c in new[] { valueChangedHandler2A52, valueChangedHandler2A18 }.Where(c => c != null))
+                        {
+                            c.CharacteristicValueChanged -= CharacteristicValueChanged;
+                        }
+                        valueChangedHandler2A52 = valueChangedHandler2A18 = null;
                         PerformAdditionalDisconnectTasks(args.BLEDeviceId);
                     }
                     break;
@@ -276,9 +284,9 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
         private async Task GetGlucose(BluetoothDevice device)
         {
             var aserv = await device.Gatt.GetPrimaryServiceAsync(new Guid("00001808-0000-1000-8000-00805f9b34fb"));
-            // Both characteristics are subscribed once per instance, before the request is
-            // written, so early notifications are not lost. Subscribing again would deliver each
-            // record twice.
+            // Both characteristics are subscribed once per connection (a disconnect clears them),
+            // before the request is written, so early notifications are not lost. Subscribing
+            // again would deliver each record twice.
             if (this.valueChangedHandler2A52 == null)
             {
                 this.valueChangedHandler2A52 = await aserv.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));

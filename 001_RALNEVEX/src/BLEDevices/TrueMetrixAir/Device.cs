@@ -160,10 +160,11 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         #region private methods
         public override async Task ConnectBLE(BluetoothDevice bleDevice)
         {
-            // The handler is attached only when not yet connected, and it is never detached here,
-            // so each fresh connect adds another subscription.
+            // The handler is attached only when not yet connected, and removed first, so a fresh
+            // connect to the same meter keeps one subscription.
             if (!bleDevice.Gatt.IsConnected)
             {
+                bleDevice.ConnectionChanged -= BleDevice_ConnectionChanged;
                 bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
                 await bleDevice.Gatt.ConnectAsync();
             }
@@ -209,6 +210,13 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
                         }
                         finally
                         {
+                            // The next connection looks the characteristics up and subscribes to
+                            // them anew.
+                            foreach (GattCharacteristic c in new[] { valueChangedHandler2a52, valueChangedHandler2a18, valueChangedHandler2a34 }.Where(c => c != null))
+                            {
+                                c.CharacteristicValueChanged -= CharacteristicValueChanged;
+                            }
+                            valueChangedHandler2a52 = valueChangedHandler2a18 = valueChangedHandler2a34 = null;
                             PerformAdditionalDisconnectTasks(stateChangedEventArgs.BLEDeviceId);
                         }
                         break;
