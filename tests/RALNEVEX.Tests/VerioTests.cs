@@ -63,6 +63,9 @@ namespace RALNEVEX.Tests
             var omron = World.Meter("BLEsmart_00000116");
             var oneTouch = World.Meter("OneTouch 3A4B");
             omron["Paired"] = oneTouch["Paired"] = true;
+            // The simulated meter's clock stands still, so a second session could date the same
+            // records a minute later: the meter keeps the link.
+            oneTouch["DisconnectAfterMs"] = 0;
             // A reading dated month 0 is dropped; the others still arrive.
             var dated = omron.SelectToken("Services[3].Characteristics[0].OnSubscribe[1]");
             var impossible = dated.DeepClone();

@@ -206,7 +206,8 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                         // Notifications are enabled before any command is written, so the meter's
                         // replies are not missed.
                         notifyWriter = await serv.GetCharacteristicAsync(new Guid("af9df7a3-e595-11e3-96b4-0002a5d5c51b"));
-                        // Removing the handler first keeps one subscription when a failed setup runs again.
+                        // Removing the handler first keeps one subscription when a failed setup
+                        // runs again.
                         notifyWriter.CharacteristicValueChanged -= CharacteristicValueChanged;
                         notifyWriter.CharacteristicValueChanged += CharacteristicValueChanged;
                         await notifyWriter.StartNotificationsAsync();
