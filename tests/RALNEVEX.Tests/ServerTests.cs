@@ -103,10 +103,28 @@ namespace RALNEVEX.Tests
             }
         }
 
+        /// <summary>A bonded Fora whose serial comes in two replies, 3 s each.</summary>
+        static JObject SlowFora()
+        {
+            var slow = Bonded("FORA PREMIUM V10");
+            slow["NotifyDelayMs"] = 3000;
+            slow["DisconnectAfterMs"] = 0;
+            return slow;
+        }
+
+        /// <summary>Once the Fora's serial has come, a search still running has had a poll to register it.</summary>
+        static void ForaSerialCame()
+        {
+            var fora = Devices.listOfDevices.OfType<BLEDevices.ForaPremiumV10.DeviceView>().Single();
+            World.Until(() => fora.GetSerialNumber() != null);
+            System.Threading.Thread.Sleep(1500);
+        }
+
         [Fact]
         public void APatientAssignsAPairedMeterToThemselvesAndUnassignsIt()
         {
-            var phone = AtLogIn(out WebApplication server, Bonded("FORA PREMIUM V10"));
+            var phone = AtLogIn(out WebApplication server, World.Meter("TRUEAIR 7731"), SlowFora());
+            var output = World.Output();
             using (server)
             {
                 LogIn(phone, "jdoe", "walk4health");
@@ -114,7 +132,7 @@ namespace RALNEVEX.Tests
                 var page = (AssignDevicesPage)Current;
                 var row = page.LVViewData.Single();
                 Assert.Equal("Assign Devices to Doe, John (A-03)", page.Title);
-                Assert.Equal("FORA PREMIUM V10 1234567890ABCDEF No Assign", $"{row.Name} {row.SerialNumber} {row.IsAssignedToCurrentPatient} {row.AssignText}");
+                Assert.Equal("TRUEAIR 7731 TMA7731402 No Assign", $"{row.Name} {row.SerialNumber} {row.IsAssignedToCurrentPatient} {row.AssignText}");
 
                 // The row changes by what the server answers.
                 World.Tap(phone, "(Button) Assign");
@@ -124,6 +142,11 @@ namespace RALNEVEX.Tests
                 World.Tap(phone, "(Button) Un-Assign");
                 World.Until(() => row.AssignText == "Assign");
                 Assert.Equal("No", row.IsAssignedToCurrentPatient);
+
+                // Leaving the page ends its search: the Fora's serial, come later, is not registered.
+                phone.Run("back");
+                ForaSerialCame();
+                Assert.DoesNotContain("device registered 1234567890ABCDEF", output.ToString());
             }
         }
 
@@ -145,19 +168,13 @@ namespace RALNEVEX.Tests
         [Fact]
         public void LeavingTheSerialNumberPageEndsItsSearch()
         {
-            // The Fora's serial comes in two replies, 3 s each.
-            var slow = Bonded("FORA PREMIUM V10");
-            slow["NotifyDelayMs"] = 3000;
-            slow["DisconnectAfterMs"] = 0;
-            var phone = AtSerialNumbers(out WebApplication server, out var output, slow, Bonded("ReliOn 0C21"));
+            var phone = AtSerialNumbers(out WebApplication server, out var output, SlowFora(), Bonded("ReliOn 0C21"));
             using (server)
             {
                 World.Until(() => Current is ViewDeviceSerialNumbersPage serials && serials.LVViewData.Count == 1, 30);
                 phone.Run("back");
 
-                var fora = Devices.listOfDevices.OfType<BLEDevices.ForaPremiumV10.DeviceView>().Single();
-                World.Until(() => fora.GetSerialNumber() != null);
-                System.Threading.Thread.Sleep(1500);
+                ForaSerialCame();
                 Assert.DoesNotContain("device registered 1234567890ABCDEF", output.ToString());
             }
         }
